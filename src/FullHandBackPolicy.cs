@@ -1,0 +1,111 @@
+namespace SelroTra.StackProMax;
+
+/// <summary>
+/// What was recorded when a resource pack or consumable was handed back to the game with a full hand, so the outcome
+/// can be classified afterwards.
+/// </summary>
+internal readonly struct FullHandBackRecord
+{
+    internal FullHandBackRecord(bool armed, nint sync, int slot, uint itemId, StackKind kind,
+        float heldBefore, float itemAmmoBefore, float incomingAmmo, float capacity, float armedAt)
+    {
+        Armed = armed;
+        Sync = sync;
+        Slot = slot;
+        ItemId = itemId;
+        Kind = kind;
+        HeldBefore = heldBefore;
+        ItemAmmoBefore = itemAmmoBefore;
+        IncomingAmmo = incomingAmmo;
+        Capacity = capacity;
+        ArmedAt = armedAt;
+    }
+
+    internal bool Armed { get; }
+    internal nint Sync { get; }
+    internal int Slot { get; }
+    internal uint ItemId { get; }
+    internal StackKind Kind { get; }
+
+    /// <summary>The held amount at the hand-back.</summary>
+    internal float HeldBefore { get; }
+
+    /// <summary>The world copy's own amount at the hand-back.</summary>
+    internal float ItemAmmoBefore { get; }
+
+    /// <summary>The incoming amount.</summary>
+    internal float IncomingAmmo { get; }
+
+    internal float Capacity { get; }
+    internal float ArmedAt { get; }
+}
+
+internal static class FullHandBackPolicy
+{
+    internal const float DefaultMaxAgeSeconds = 0.5f;
+
+    /// <summary>
+    /// Returns default (Armed false) for a negative or non-finite held amount, a non-positive
+    /// incoming amount, a non-finite time, or a non-mergeable kind. itemAmmoBefore and capacity are
+    /// stored unchecked.
+    /// </summary>
+    internal static FullHandBackRecord Arm(nint sync, int slot, uint itemId, StackKind kind,
+        float heldBefore, float itemAmmoBefore, float incomingAmmo, float capacity, float now)
+    {
+        if (!float.IsFinite(heldBefore) || heldBefore < 0f)
+        {
+            return default;
+        }
+
+        if (!float.IsFinite(incomingAmmo) || incomingAmmo <= 0f)
+        {
+            return default;
+        }
+
+        if (!float.IsFinite(now))
+        {
+            return default;
+        }
+
+        // Only the two mergeable kinds are tracked.
+        if (kind != StackKind.ResourcePack && kind != StackKind.Consumable)
+        {
+            return default;
+        }
+
+        return new FullHandBackRecord(true, sync, slot, itemId, kind, heldBefore, itemAmmoBefore, incomingAmmo, capacity, now);
+    }
+
+    /// <summary>
+    /// Classifies what actually happened: whether the pool or the item amount moved, and whether the world item is still
+    /// present.
+    /// </summary>
+    internal static FullHandBackOutcome Classify(float poolBefore, float poolAfter, float itemAmmoBefore, float itemAmmoAfter, bool worldItemPresent)
+    {
+        // Each side is judged only when both of its reads are finite, so one unreadable side does
+        // not block the other.
+        bool pool = float.IsFinite(poolBefore) && float.IsFinite(poolAfter);
+        bool item = float.IsFinite(itemAmmoBefore) && float.IsFinite(itemAmmoAfter);
+
+        if (!pool && !item)
+        {
+            return FullHandBackOutcome.NotReadable;
+        }
+
+        // Changes within the merge tolerance count as unmoved.
+        bool poolMoved = pool && System.Math.Abs(poolAfter - poolBefore) > MergeVerificationPolicy.AmountTolerance;
+        bool itemMoved = item && System.Math.Abs(itemAmmoAfter - itemAmmoBefore) > MergeVerificationPolicy.AmountTolerance;
+        // An amount moved: Swapped if the world item is still present, SlotOnly if it is gone.
+        if (poolMoved || itemMoved)
+        {
+            return worldItemPresent ? FullHandBackOutcome.Swapped : FullHandBackOutcome.SlotOnly;
+        }
+
+        // Nothing moved and the item is gone: ConsumedWithoutSwap, the only outcome IsLoss treats
+        // as a loss.
+        return worldItemPresent ? FullHandBackOutcome.Untouched : FullHandBackOutcome.ConsumedWithoutSwap;
+    }
+
+    /// <summary>Only the consumed-without-swap case counts as a loss.</summary>
+    internal static bool IsLoss(FullHandBackOutcome outcome) => outcome == FullHandBackOutcome.ConsumedWithoutSwap;
+}
