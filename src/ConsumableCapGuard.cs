@@ -203,6 +203,55 @@ internal static partial class ConsumableCapGuard
         }
     }
 
+    /// <summary>
+    /// The consumable slot this storage's ceiling is sized for: 5 when it holds an item, else 6,
+    /// else -1. Only the local backpack is read, so another player's storage gives -1.
+    /// </summary>
+    private static int ResolveManagedSlot(PlayerAmmoStorage storage)
+    {
+        if (LocalBackpackOwning(storage) == null)
+        {
+            return -1;
+        }
+
+        if (HasConsumableItem(SharedPoolSlot))
+        {
+            return (int)SharedPoolSlot;
+        }
+
+        return HasConsumableItem(OwnItemSlot) ? (int)OwnItemSlot : -1;
+    }
+
+    /// <summary>
+    /// The data block's stack size of the item in the slot. False for another player's backpack,
+    /// an empty slot or an item without a data block, so the caller falls back to raise-only.
+    /// </summary>
+    private static bool TryReadBlockNativeMax(PlayerAmmoStorage storage, InventorySlot slot, out int nativeMax)
+    {
+        PlayerBackpack? backpack = LocalBackpackOwning(storage);
+        nativeMax = backpack == null ? -1 : BlockMaxOf(backpack, slot);
+        return nativeMax >= 0;
+    }
+
+    /// <summary>
+    /// The local backpack when it owns this storage (compared by native pointer), otherwise null.
+    /// </summary>
+    private static PlayerBackpack? LocalBackpackOwning(PlayerAmmoStorage storage)
+    {
+        try
+        {
+            PlayerBackpack backpack = PlayerBackpackManager.LocalBackpack;
+            return backpack != null && backpack.AmmoStorage != null && storage != null && backpack.AmmoStorage.Pointer == storage.Pointer
+                ? backpack
+                : null;
+        }
+        catch (Exception ex)
+        {
+            Plugin.LogDiagnostic("the backpack owning the consumable storage could not be resolved: " + ex.GetType().Name);
+            return null;
+        }
+    }
+
     private static bool HasConsumableItem(InventorySlot slot)
     {
         try

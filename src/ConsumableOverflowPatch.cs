@@ -107,6 +107,46 @@ internal static partial class ConsumableConsumptionPatch
         catch (Exception ex) { LogHookFault(ex); }
     }
 
+    /// <summary>
+    /// Replaces the native clamp with the logical amount when the pool was above its ceiling, and
+    /// only on the slot captured in the prefix.
+    /// </summary>
+    internal static void Postfix(
+        PlayerAmmoStorage __instance,
+        AmmoType ammoType,
+        int bulletCount,
+        ref float __result,
+        ConsumptionCall? call)
+    {
+        if (__instance == null || call == null) return;
+        try
+        {
+            InventorySlotAmmo slot = __instance.GetInventorySlotAmmo(ammoType);
+            if (slot == null || slot.Pointer != call.SlotPointer) return;
+
+            if (!ConsumableOverflowPolicy.TryCorrect(
+                    Plugin.ConsumablesEnabled!.Value,
+                    Plugin.ConsumableStackLimit!.Value,
+                    (int)ammoType,
+                    bulletCount,
+                    call.Before,
+                    call.CostOfBullet,
+                    call.AmmoMaxCap,
+                    __result,
+                    slot.AmmoInPack,
+                    out float corrected))
+                return;
+
+            float native = __result;
+            slot.AmmoInPack = corrected;
+            __result = corrected;
+            __instance.NeedsSync = true;
+            __instance.UpdateSlotAmmoUI(slot, 0);
+            LogCorrection(call, native, corrected);
+        }
+        catch (Exception ex) { LogHookFault(ex); }
+    }
+
     private static void LogHookFault(Exception ex)
     {
         ManualLogSource? log = Plugin.PluginLog;

@@ -77,6 +77,18 @@ internal static class FullHandBackPolicy
     }
 
     /// <summary>
+    /// Hands out the record only when it is armed for this sync and its age is within
+    /// [0, maxAge]; otherwise consumed is default.
+    /// </summary>
+    internal static bool TryConsume(FullHandBackRecord record, nint sync, float now, float maxAge, out FullHandBackRecord consumed)
+    {
+        consumed = record.Armed && record.Sync == sync && PackShareSourcePolicy.IsFresh(now, record.ArmedAt, maxAge)
+            ? record
+            : default;
+        return consumed.Armed;
+    }
+
+    /// <summary>
     /// Classifies what actually happened: whether the pool or the item amount moved, and whether the world item is still
     /// present.
     /// </summary>

@@ -42,6 +42,24 @@ internal static class MergeVerificationPolicy
         return new MergeExpectation(true, sync, expected, itemId, slot, now, kind);
     }
 
+    /// <summary>
+    /// Hands out the record only for an armed expectation of this sync whose age is within
+    /// [0, maxAge]; otherwise consumed is default.
+    /// </summary>
+    internal static bool TryConsume(
+        MergeExpectation expectation,
+        nint sync,
+        float now,
+        float maxAge,
+        out MergeExpectation consumed)
+    {
+        consumed = expectation.Armed && expectation.Sync == sync &&
+                   PackShareSourcePolicy.IsFresh(now, expectation.ArmedAt, maxAge)
+            ? expectation
+            : default;
+        return consumed.Armed;
+    }
+
     internal static MergeVerificationOutcome Decide(MergeExpectation expectation, float poolAmmo)
     {
         if (!expectation.Armed)

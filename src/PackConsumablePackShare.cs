@@ -85,7 +85,7 @@ internal static class PackConsumablePackShare
             Plugin.LogDiagnostic(
                 $"{channel}: relative amount converted back to the native one-pack basis: giver={giverLookup:X}, " +
                 $"ceiling={ceiling:F0}, {amountRel:F4} -> {native:F4} " +
-                $"(one application = {AmmoPackMath.UnitsPerApplication:F0} of {AmmoPackMath.UnitsPerPack:F0}).");
+                $"(one application = {StackPolicy.ResourcePackAmmoPerStack:F0} of {AmmoCapPolicy.NativePackAmmoUnits:F0}).");
 
             // This is the only write to the caller's amount. It comes after logging, so a throw
             // anywhere above leaves the amount as the game passed it.

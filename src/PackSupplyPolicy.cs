@@ -43,7 +43,7 @@ internal static class PackSupplyPolicy
 
         // Computed in double, so a large share times a large ceiling cannot overflow float before
         // the division.
-        double native = (double)observedRel * packAmmoMaxCap / PackAmmoRefillPolicy.NativePackCeiling;
+        double native = (double)observedRel * packAmmoMaxCap / AmmoCapPolicy.NativePackAmmoUnits;
 
         if (double.IsNaN(native) || double.IsInfinity(native) || native < 0.0)
         {

@@ -65,7 +65,7 @@ internal static class PackSupplyShare
                 $"pack supply share converted back to the native one-pack basis: receiver={receiverKind}, " +
                 $"giver={giverLookup:X}, ceiling={ceiling:F0}, " +
                 $"shares {ammoStandardRel:F4}/{ammoSpecialRel:F4}/{ammoClassRel:F4} -> " +
-                $"{nativeStandard:F4}/{nativeSpecial:F4}/{nativeClass:F4} (native basis {PackAmmoRefillPolicy.NativePackCeiling:F0}).");
+                $"{nativeStandard:F4}/{nativeSpecial:F4}/{nativeClass:F4} (native basis {AmmoCapPolicy.NativePackAmmoUnits:F0}).");
 
             // Assigned as a group after the log line, so the log shows old and new values. A throw
             // before this point changes none of the shares.

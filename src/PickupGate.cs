@@ -43,8 +43,8 @@ internal static class PickupGate
             case MergeDecision.Merge:
                 return PickupAction.Merge;
 
-            case MergeDecision.AlreadyStaysWithinQuota:
-            case MergeDecision.DeclineRisksLoss:
+            case MergeDecision.BlockStackFull:
+            case MergeDecision.BlockWouldOverflow:
                 return canRefuse
                     ? PickupAction.RefuseKeepItem
                     : PickupAction.HandBackToGame;

@@ -265,3 +265,21 @@ internal static class PickupReactivationPolicy
         }
     }
 }
+
+internal enum ReactivationDecision
+{
+    Wait,
+    Reactivate,
+    Drop,
+    Threw
+}
+
+internal enum ReactivationDropReason
+{
+    None,
+    GoneOrPickedUp,
+    Expired,
+    Unreachable,
+    AlreadyActive,
+    Unknown
+}

@@ -413,5 +413,30 @@ internal static partial class PickupReactivationWatch
             isEnabledAfter = current.enabled;
             return true;
         }
+
+        /// <summary>
+        /// The recorded component, only while it still exists and its live pointer is the one
+        /// captured at arm time.
+        /// </summary>
+        private static bool TryComponent(WatchTarget target, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out Interact_Base? current)
+        {
+            current = null;
+            try
+            {
+                Interact_Base component = target.Component;
+                if (component == null || component.Pointer != target.ComponentPointer)
+                {
+                    return false;
+                }
+
+                current = component;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Plugin.LogDiagnostic("pickup.reactivation: the recorded interactable could not be re-resolved: " + ex.GetType().Name);
+                return false;
+            }
+        }
     }
 }

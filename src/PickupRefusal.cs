@@ -705,6 +705,51 @@ namespace SelroTra.StackProMax
                     return false;
                 }
             }
+
+            // Reads every flag from the live interaction; the refused identities are the ones
+            // recorded with the request.
+            public bool TryRead(out RefusalSelectionState state)
+            {
+                state = default(RefusalSelectionState);
+                if (!SafeIsSetup())
+                {
+                    return false;
+                }
+
+                Player.LocalPlayerAgent owner = _interaction.m_owner;
+                IInteractable best = _interaction.m_bestSelectedInteract;
+                UnityEngine.GameObject current = _interaction.m_currentInteractionObj;
+                bool ownerMatches = owner != null && owner.Pointer == _owner;
+                bool bestIsRefused = best != null && best.Pointer == _refusedInteractable;
+                bool currentIsRefused = current != null && current.Pointer == _refusedObject;
+                bool timerActive = _interaction.m_interactionTimerActive;
+                bool promptShown = _interaction.m_promptShown;
+                Interact_Base refusedComponent;
+                bool available = TryRefusedComponent(out refusedComponent);
+                bool isActive = available && refusedComponent.IsActive;
+                bool enabled = available && refusedComponent.enabled;
+                string snapshot = "owner matches=" + ownerMatches + ", best selected=" + (best != null) + " (refused=" + bestIsRefused + ")"
+                    + ", current object=" + (current != null) + " (refused=" + currentIsRefused + "), timer=" + timerActive
+                    + ", prompt=" + promptShown + ", refused interactable available=" + available + ", IsActive=" + isActive + ", enabled=" + enabled;
+                state = new RefusalSelectionState(
+                    ownerMatches, best != null, current != null, bestIsRefused, currentIsRefused,
+                    timerActive, promptShown, available, isActive, enabled, snapshot);
+                return true;
+            }
+
+            // The component recorded with the refusal, while its pointer is still the recorded
+            // interactable's.
+            bool TryRefusedComponent(out Interact_Base component)
+            {
+                component = _refusedComponent;
+                if (component != null && component.Pointer == _refusedInteractable)
+                {
+                    return true;
+                }
+
+                component = null;
+                return false;
+            }
         }
     }
 

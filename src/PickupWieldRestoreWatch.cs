@@ -307,5 +307,76 @@ internal static partial class PickupWieldRestoreWatch
 
         bool IWieldRestoreProbe.TrySyncWield(in PickupWieldRestoreEntry entry, out bool wieldedAfter, out bool pendingAfter)
             => TrySyncWield(entry, out wieldedAfter, out pendingAfter);
+
+        /// <summary>
+        /// Reads, and never writes, the agent's inventory and the local backpack for one record.
+        /// </summary>
+        private WieldRestoreProbeResult TryRead(in PickupWieldRestoreEntry entry)
+        {
+            LocalPlayerAgent? agent = Agent;
+            PlayerInventoryBase? inventory = agent == null ? null : agent.Inventory;
+            PlayerBackpack? backpack = PlayerBackpackManager.LocalBackpack;
+            if (agent == null || inventory == null || backpack == null)
+            {
+                return WieldRestoreProbeResult.Unreadable("the local agent, its inventory or the local backpack is not available");
+            }
+
+            Item? item = SlotItem(backpack, entry);
+            ItemEquippable? equippable = item == null ? null : item.TryCast<ItemEquippable>();
+            ItemEquippable? queued = inventory.m_nextItemToWield;
+            bool pending = Same(queued, equippable);
+            // The hand this merge emptied is the record's own slot: a baseline on another slot, or
+            // a hand that now holds another slot, is the user's choice.
+            bool handElsewhere = inventory.WieldedItem != null && (int)inventory.WieldedSlot != entry.Slot;
+            return new WieldRestoreProbeResult(
+                inventoryReadable: true,
+                slotItemPresent: item != null,
+                itemIdentityMatches: item != null && item.pItemData.itemID_gearCRC == entry.ItemId,
+                itemEquippable: equippable != null,
+                wieldedIsItem: Same(inventory.WieldedItem, equippable),
+                nativeRequestPending: pending,
+                otherItemQueued: queued != null && !pending,
+                userSwitchedSlot: entry.BaselineWieldedSlot != entry.Slot || handElsewhere,
+                allowedToWield: inventory.AllowedToWield,
+                playerEnabled: agent.enabled,
+                detail: "WieldedSlot=" + inventory.WieldedSlot + ", slot item=" + (item != null) + ", equippable=" + (equippable != null) +
+                        ", queued=" + (queued != null) + ", AllowedToWield=" + inventory.AllowedToWield + ", enabled=" + agent.enabled);
+        }
+
+        /// <summary>
+        /// Re-resolves the record's own item and makes the one SyncWieldItem call.
+        /// </summary>
+        private bool TrySyncWield(in PickupWieldRestoreEntry entry, out bool wieldedAfter, out bool pendingAfter)
+        {
+            wieldedAfter = false;
+            pendingAfter = false;
+            PlayerInventoryBase? inventory = Agent == null ? null : Agent.Inventory;
+            PlayerBackpack? backpack = PlayerBackpackManager.LocalBackpack;
+            Item? item = inventory == null || backpack == null ? null : SlotItem(backpack, entry);
+            ItemEquippable? equippable = item == null || item.pItemData.itemID_gearCRC != entry.ItemId
+                ? null
+                : item.TryCast<ItemEquippable>();
+            if (inventory == null || equippable == null)
+            {
+                return false;
+            }
+
+            inventory.SyncWieldItem(equippable);
+            wieldedAfter = Same(inventory.WieldedItem, equippable);
+            pendingAfter = Same(inventory.m_nextItemToWield, equippable);
+            return true;
+        }
+
+        private static Item? SlotItem(PlayerBackpack backpack, in PickupWieldRestoreEntry entry)
+        {
+            return backpack.TryGetBackpackItem((InventorySlot)entry.Slot, out BackpackItem? held) && held != null
+                ? held.Instance
+                : null;
+        }
+
+        private static bool Same(Item? left, Item? right)
+        {
+            return left != null && right != null && left.Pointer == right.Pointer;
+        }
     }
 }

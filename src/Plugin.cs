@@ -1,317 +1,368 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Gear;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
 using LevelGeneration;
 using Player;
+using SelroTra.DropItemEverywhere;
+using UnityEngine;
 
 namespace SelroTra.StackProMax;
 
-[BepInPlugin("SelroTra.StackProMax", "StackProMax", "1.3.10")]
+[BepInPlugin(
+    PluginInfo.Guid,
+    PluginInfo.Name,
+    PluginInfo.Version)]
 public sealed class Plugin : BasePlugin
 {
     internal static ManualLogSource? PluginLog;
-
     internal static ConfigEntry<bool>? ResourcePacksEnabled;
     internal static ConfigEntry<int>? ResourcePackStackLimit;
     internal static ConfigEntry<bool>? ConsumablesEnabled;
     internal static ConfigEntry<int>? ConsumableStackLimit;
+    internal static ConfigEntry<bool>? SplitEnabled;
+    internal static ConfigEntry<KeyCode>? SplitHotkey;
+    internal static ConfigEntry<bool>? VerboseLogging;
 
     private static ConfigFile? _configFile;
-    private static string _appliedConfigHash = string.Empty;
+    private static string? _appliedConfigHash;
     private static bool _masterReadWarningLogged;
-    private static bool _stackErrorLogged;
+    private static ExpansionAvailability _expansion;
+    private static readonly WarningDeduplicator Warnings = new WarningDeduplicator();
+    private static readonly Dictionary<string, float> ThrottledUntil = new Dictionary<string, float>();
+
+    internal static bool ResourcePackExpansionEnabled => _expansion.ResourcePack;
+    internal static bool ConsumableExpansionEnabled => _expansion.Consumable;
+    internal static bool RefusalRecoveryAvailable { get; private set; }
+    internal static bool VerboseLoggingEnabled => VerboseLogging != null && VerboseLogging.Value;
+
+    /// <summary>
+    /// Read on every use, so the split feature follows the DropItemEverywhere that is loaded now.
+    /// </summary>
+    internal static bool DropApiReady => DependencyContract.IsCompatible(ReportedDropApiVersion);
+
+    internal static string DropApiMismatchMessage => DependencyContract.DescribeMismatch(ReportedDropApiVersion);
+
+    private static int ReportedDropApiVersion =>
+        DependencyContract.ReadReportedApiVersion(() => DropItemApi.ApiVersion);
+
+    internal static bool ExpansionEnabledFor(StackKind kind) => _expansion.For(kind);
 
     public override void Load()
     {
         PluginLog = Log;
         _configFile = Config;
-        ResourcePacksEnabled = Config.Bind("ResourcePacks", "Enabled", true,
+
+        ResourcePacksEnabled = Config.Bind(
+            "ResourcePacks",
+            "Enabled",
+            true,
             "Allow the host to merge pickups into the matching resource-pack stack.");
-        ResourcePackStackLimit = Config.Bind("ResourcePacks", "MaxStackCount", 6,
-            new ConfigDescription("Maximum full resource-pack units in one stack. Six units correspond to 120 normalized resource-pack ammo units.",
-                new AcceptableValueRange<int>(1, 999)));
-        ConsumablesEnabled = Config.Bind("Consumables", "Enabled", true,
+        ResourcePackStackLimit = Config.Bind(
+            "ResourcePacks",
+            "MaxStackCount",
+            StackPolicy.DefaultStackLimit,
+            new ConfigDescription(
+                "Maximum full resource-pack units in one stack. Six units correspond to 120 normalized resource-pack ammo units.",
+                new AcceptableValueRange<int>(
+                    1,
+                    StackPolicy.MaximumStackLimit)));
+        ConsumablesEnabled = Config.Bind(
+            "Consumables",
+            "Enabled",
+            true,
             "Allow the host to merge pickups into the matching consumable stack.");
-        ConsumableStackLimit = Config.Bind("Consumables", "MaxStackCount", 6,
-            new ConfigDescription("Maximum consumable ammo units in one matching stack.",
-                new AcceptableValueRange<int>(1, 999)));
+        ConsumableStackLimit = Config.Bind(
+            "Consumables",
+            "MaxStackCount",
+            StackPolicy.DefaultStackLimit,
+            new ConfigDescription(
+                "Maximum consumable ammo units in one matching stack.",
+                new AcceptableValueRange<int>(
+                    1,
+                    StackPolicy.MaximumStackLimit)));
+        SplitEnabled = Config.Bind(
+            "Split",
+            "Enabled",
+            true,
+            "Let the host drop half of the held resource-pack or consumable stack with the hotkey (needs DropItemEverywhere).");
+        SplitHotkey = Config.Bind(
+            "Split",
+            "Hotkey",
+            KeyCode.X,
+            "The key that splits the held stack; None turns the hotkey off.");
+        VerboseLogging = Config.Bind(
+            "Logging",
+            "Verbose",
+            false,
+            "Write the detailed pickup and amount diagnostics to the log.");
+
+        // Saving before hashing makes the first hash match the file just written, so the first
+        // pickup does not reload it.
         Config.Save();
-        _appliedConfigHash = TryHashConfig(out _, out _) ? HashConfigFile() : string.Empty;
+        // If hashing fails here, the next readable hash differs and triggers a reload.
+        _appliedConfigHash = TryHashConfig(out _, out _)
+            ? HashConfigFile()
+            : string.Empty;
 
-        var harmony = new Harmony("SelroTra.StackProMax");
-        harmony.PatchAll(typeof(Plugin).Assembly);
+        Harmony harmony = new Harmony(PluginInfo.Guid);
 
-        var transferTarget = AccessTools.Method(typeof(LG_PickupItem_Sync), nameof(LG_PickupItem_Sync.AttemptInteract));
-        if (transferTarget == null || !HasOwnPatch(harmony, transferTarget))
-            throw new InvalidOperationException("Required host pickup stacking patch was not installed.");
+        // Each class is installed on its own, so one that cannot be installed is reported and left
+        // out while the others still load.
+        if (!Install(harmony, typeof(PickupStackPatch)))
+            Install(harmony, typeof(PickupStackPatchByValue));
+        Install(harmony, typeof(PickupMergeVerifyPatch));
+        Install(harmony, typeof(ConsumptionSeamPatch));
+        bool refusalRecovery = Install(harmony, typeof(PickupRefusalRecoveryPatch));
+        Install(harmony, typeof(PickupReactivationWatchPatch));
+        bool packCeilingRefresh = Install(harmony, typeof(PackCapRefreshPatch));
+        bool consumableCeilingRefresh = Install(harmony, typeof(ConsumableCapRefreshPatch));
+        Install(harmony, typeof(SplitHotkeyPatch));
+        Install(harmony, typeof(PackHudSharePatch));
+        PackApplicationScope.Available = Install(harmony, typeof(PackApplicationApplyPackPatch))
+            & Install(harmony, typeof(PackApplicationApplyPackBotPatch));
+        bool playerShare = InstallChecked(harmony, typeof(PackSupplySharePatch),
+            AccessTools.Method(typeof(PlayerAgent), nameof(PlayerAgent.GiveAmmoRel)), HarmonyTargetPolicy.CheckGiveAmmoRel);
+        bool sentryShare = InstallChecked(harmony, typeof(PackSupplyShareSentryPatch),
+            AccessTools.Method(typeof(SentryGunInstance), nameof(SentryGunInstance.GiveAmmoRel)), HarmonyTargetPolicy.CheckGiveAmmoRel);
+        InstallChecked(harmony, typeof(PackSupplyHealthPatch),
+            AccessTools.Method(typeof(PlayerAgent), nameof(PlayerAgent.GiveHealth)), HarmonyTargetPolicy.CheckPackAmount);
+        InstallChecked(harmony, typeof(PackSupplyDisinfectionPatch),
+            AccessTools.Method(typeof(PlayerAgent), nameof(PlayerAgent.GiveDisinfection)), HarmonyTargetPolicy.CheckPackAmount);
 
-        var consumptionTarget = AccessTools.Method(
+        RefusalRecoveryAvailable = refusalRecovery;
+        _expansion = ExpansionAvailabilityPolicy.Resolve(
+            refusalRecovery, playerShare && sentryShare, packCeilingRefresh, consumableCeilingRefresh);
+
+        MethodBase? pickupStackTarget = AccessTools.Method(
+            typeof(LevelGeneration.LG_PickupItem_Sync),
+            nameof(LevelGeneration.LG_PickupItem_Sync.AttemptInteract));
+        // The pickup patch must be confirmed, because without it the plugin does nothing. A
+        // missing patch makes loading fail instead.
+        if (pickupStackTarget is null || !HasOwnPatch(harmony, pickupStackTarget))
+        {
+            throw new InvalidOperationException(
+                "Required host pickup stacking patch was not installed.");
+        }
+
+        MethodBase? consumptionTarget = AccessTools.Method(
             typeof(PlayerAmmoStorage), nameof(PlayerAmmoStorage.UpdateBulletsInPack));
-        if (consumptionTarget == null || !HasOwnPatch(harmony, consumptionTarget) || !HasSingleConsumptionEntry(consumptionTarget))
-            throw new InvalidOperationException("Required native consumption seam patch was not installed as one prefix/postfix pair.");
+        if (consumptionTarget is null || !HasOwnPatch(harmony, consumptionTarget) || !HasSingleConsumptionEntry(consumptionTarget))
+        {
+            throw new InvalidOperationException(
+                "Required native consumption seam patch was not installed as one prefix/postfix pair.");
+        }
 
-        Log.LogInfo($"StackProMax 1.3.10 loaded; host-authoritative pickup stacking active; " +
-                    $"resource packs={ResourcePacksEnabled.Value}, limit={ResourcePackStackLimit.Value}; " +
-                    $"consumables={ConsumablesEnabled.Value}, limit={ConsumableStackLimit.Value}; " +
-                    "native consumption seam hooked once (ammo types 3/5); config hot reload checks the stable cfg before each host pickup interaction.");
+        Log.LogInfo(
+            $"{PluginInfo.Name} {PluginInfo.Version} loaded; " +
+            "host-authoritative pickup stacking active; " +
+            $"resource packs={ResourcePacksEnabled.Value}, limit={ResourcePackStackLimit.Value}, expansion={_expansion.ResourcePack}; " +
+            $"consumables={ConsumablesEnabled.Value}, limit={ConsumableStackLimit.Value}, expansion={_expansion.Consumable}; " +
+            $"split={SplitEnabled.Value} (hotkey {SplitHotkey.Value}, ready={DropApiReady}); " +
+            "native consumption seam hooked once (ammo types 3/5); config hot reload checks the stable cfg before each host pickup interaction.");
     }
 
     internal static bool IsHost()
     {
-        try { return SNetwork.SNet.IsMaster; }
+        try
+        {
+            // If the flag cannot be read, this peer is treated as a non-host. The warning is
+            // logged once.
+            return SNetwork.SNet.IsMaster;
+        }
         catch (Exception ex)
         {
             if (!_masterReadWarningLogged)
             {
                 _masterReadWarningLogged = true;
-                PluginLog?.LogWarning("SNet.IsMaster could not be read; stacking remains disabled on this peer: " + ex.Message);
+                PluginLog?.LogWarning(
+                    "SNet.IsMaster could not be read; stacking remains disabled on this peer: " +
+                    ex.Message);
             }
+
             return false;
         }
     }
 
+    /// <summary>
+    /// Runs before each host pickup. On any failure the previously loaded values stay in effect.
+    /// </summary>
     internal static void TryReloadConfig()
     {
-        if (_configFile == null) return;
+        if (_configFile is null)
+            return;
+
         try
         {
-            if (!TryHashConfig(out string diskHash, out long lastWriteUtcTicks))
+            if (!TryHashConfig(out string? diskHash, out long lastWriteUtcTicks))
                 return;
 
             // DateTime.UtcNow is a cheap monotonic-enough wall-clock sample for a
             // 400 ms debounce and avoids substantially more work during combat.
             long nowUtcTicks = DateTime.UtcNow.Ticks;
-            if (!ConfigReloadPolicy.ShouldReload(_appliedConfigHash, diskHash, lastWriteUtcTicks, nowUtcTicks))
+            if (!ConfigReloadPolicy.ShouldReload(
+                    _appliedConfigHash,
+                    diskHash,
+                    lastWriteUtcTicks,
+                    nowUtcTicks))
+            {
                 return;
+            }
 
             _configFile.Reload();
+            // The hash is re-read from disk after the reload. A failed read stores an empty hash,
+            // so the next pickup tries again.
             _appliedConfigHash = HashConfigFile();
-            PluginLog?.LogInfo($"Config hot-reloaded: resource packs={ResourcePacksEnabled!.Value}/" +
-                               $"{ResourcePackStackLimit!.Value}; consumables={ConsumablesEnabled!.Value}/" +
-                               $"{ConsumableStackLimit!.Value}.");
+            PluginLog?.LogInfo(
+                $"Config hot-reloaded: resource packs={ResourcePacksEnabled!.Value}/{ResourcePackStackLimit!.Value}; " +
+                $"consumables={ConsumablesEnabled!.Value}/{ConsumableStackLimit!.Value}.");
         }
-        catch (Exception ex) { PluginLog?.LogWarning("Config hot reload failed; previous values remain in use: " + ex.Message); }
+        catch (Exception ex)
+        {
+            PluginLog?.LogWarning(
+                "Config hot reload failed; previous values remain in use: " + ex.Message);
+        }
     }
 
-    internal static void LogWarningOnce(string message)
+    internal static void LogInfo(string message) => PluginLog?.LogInfo(message);
+
+    internal static void LogDiagnostic(string message) => PluginLog?.LogDebug(message);
+
+    internal static void LogWarningAlways(string message) => PluginLog?.LogWarning(message);
+
+    /// <summary>
+    /// One flag per key, so each kind of failure is logged once per session.
+    /// </summary>
+    internal static void LogWarningOnce(string key, string message)
     {
-        if (_stackErrorLogged) return;
-        _stackErrorLogged = true;
-        PluginLog?.LogWarning(message);
+        if (Warnings.FirstTime(key))
+            PluginLog?.LogWarning(message);
     }
 
-    private static bool HasOwnPatch(Harmony harmony, System.Reflection.MethodBase target)
+    /// <summary>
+    /// At most one line per key per interval of real time since startup.
+    /// </summary>
+    internal static void LogThrottled(string key, float seconds, string message)
     {
-        foreach (System.Reflection.MethodBase method in harmony.GetPatchedMethods())
-            if (method == target) return true;
+        float now = Time.realtimeSinceStartup;
+        if (ThrottledUntil.TryGetValue(key, out float until) && now < until)
+            return;
+
+        ThrottledUntil[key] = now + seconds;
+        PluginLog?.LogInfo(message);
+    }
+
+    /// <summary>
+    /// Installs one patch class; a class that throws is reported with its exception and left out.
+    /// </summary>
+    private static bool Install(Harmony harmony, Type patchClass)
+    {
+        try
+        {
+            harmony.CreateClassProcessor(patchClass).Patch();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            PluginLog?.LogWarning(patchClass.Name + " was not installed and stays off for this session: " + ex);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Installs a patch that binds the target's parameters by name, only after the target's
+    /// parameter names and types were checked.
+    /// </summary>
+    private static bool InstallChecked(
+        Harmony harmony,
+        Type patchClass,
+        MethodBase? target,
+        Func<string[], string[], TargetSignatureProblem> check)
+    {
+        ParameterInfo[] parameters = target?.GetParameters() ?? Array.Empty<ParameterInfo>();
+        TargetSignatureProblem problem = check(
+            Array.ConvertAll(parameters, parameter => parameter.Name ?? string.Empty),
+            Array.ConvertAll(parameters, parameter => parameter.ParameterType.Name));
+        if (problem != TargetSignatureProblem.None)
+        {
+            PluginLog?.LogWarning(
+                patchClass.Name + " was not installed: its target has " + HarmonyTargetPolicy.Describe(problem) + ".");
+            return false;
+        }
+
+        return Install(harmony, patchClass);
+    }
+
+    private static bool HasOwnPatch(Harmony harmony, MethodBase target)
+    {
+        // This only sees methods patched by this Harmony instance id.
+        foreach (MethodBase patchedTarget in harmony.GetPatchedMethods())
+        {
+            if (patchedTarget == target)
+                return true;
+        }
+
         return false;
     }
 
-    private static bool HasSingleConsumptionEntry(System.Reflection.MethodBase target)
+    private static bool HasSingleConsumptionEntry(MethodBase target)
     {
         Patches? info = Harmony.GetPatchInfo(target);
         if (info == null) return false;
 
         int ownPrefixes = 0;
         foreach (Patch patch in info.Prefixes)
-            if (patch.owner == "SelroTra.StackProMax")
+            if (patch.owner == PluginInfo.Guid)
                 ownPrefixes++;
 
         int ownPostfixes = 0;
         foreach (Patch patch in info.Postfixes)
-            if (patch.owner == "SelroTra.StackProMax")
+            if (patch.owner == PluginInfo.Guid)
                 ownPostfixes++;
         return ownPrefixes == 1 && ownPostfixes == 1;
     }
 
-    private static bool TryHashConfig(out string hash, out long lastWriteUtcTicks)
+    /// <summary>
+    /// Reads the file between two metadata snapshots. A change in size or write time during the
+    /// read means a write was still in progress, so it returns false.
+    /// </summary>
+    private static bool TryHashConfig(out string? hash, out long lastWriteUtcTicks)
     {
         hash = string.Empty;
         lastWriteUtcTicks = 0;
-        string path = _configFile == null ? string.Empty : _configFile.ConfigFilePath;
+
+        string path = _configFile?.ConfigFilePath ?? string.Empty;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             return false;
 
-        var firstInfo = new FileInfo(path);
-        firstInfo.Refresh();
-        byte[] bytes = File.ReadAllBytes(path);
-        var lastInfo = new FileInfo(path);
-        lastInfo.Refresh();
-        if (!lastInfo.Exists || firstInfo.Length != lastInfo.Length ||
-            bytes.Length != lastInfo.Length || lastInfo.LastWriteTimeUtc.Ticks != firstInfo.LastWriteTimeUtc.Ticks)
-            return false;
+        FileInfo before = new FileInfo(path);
+        before.Refresh();
 
-        hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
-        lastWriteUtcTicks = lastInfo.LastWriteTimeUtc.Ticks;
+        byte[] bytes = File.ReadAllBytes(path);
+
+        FileInfo after = new FileInfo(path);
+        after.Refresh();
+
+        if (!after.Exists ||
+            before.Length != after.Length ||
+            before.LastWriteTimeUtc.Ticks != after.LastWriteTimeUtc.Ticks ||
+            bytes.Length != after.Length)
+        {
+            return false;
+        }
+
+        hash = Convert.ToHexString(SHA256.HashData(bytes));
+        lastWriteUtcTicks = after.LastWriteTimeUtc.Ticks;
         return true;
     }
 
-    private static string HashConfigFile()
-        => TryHashConfig(out string hash, out _) ? hash : string.Empty;
-}
+    private static string HashConfigFile() =>
+        TryHashConfig(out string? hash, out _) ? hash! : string.Empty;
 
-[HarmonyPatch(typeof(LG_PickupItem_Sync), nameof(LG_PickupItem_Sync.AttemptInteract))]
-internal static class PickupStackPatch
-{
-    [HarmonyPrefix]
-    private static bool Prefix(LG_PickupItem_Sync __instance, pPickupItemInteraction interaction)
-    {
-        if (!Plugin.IsHost())
-            return true;
-        Plugin.TryReloadConfig();
-
-        try
-        {
-            if (__instance == null || interaction.type != ePickupItemInteractionType.Pickup)
-                return true;
-            Item? pickupItem = __instance.item;
-            if (pickupItem == null)
-                return true;
-
-            StackKind kind = pickupItem.pItemData.slot switch
-            {
-                InventorySlot.Consumable => StackKind.Consumable,
-                InventorySlot.ResourcePack => StackKind.ResourcePack,
-                _ => StackKind.None
-            };
-            if (kind == StackKind.None)
-                return true;
-
-            bool enabled = kind == StackKind.ResourcePack
-                ? Plugin.ResourcePacksEnabled!.Value
-                : Plugin.ConsumablesEnabled!.Value;
-            if (!enabled)
-                return true;
-            int configuredLimit = kind == StackKind.ResourcePack
-                ? Plugin.ResourcePackStackLimit!.Value
-                : Plugin.ConsumableStackLimit!.Value;
-
-            if (!interaction.pPlayer.TryGetPlayer(out SNetwork.SNet_Player player) ||
-                player == null || !player.HasCharacterSlot)
-                return true;
-            PlayerBackpack? backpack = null;
-            if (!PlayerBackpackManager.TryGetBackpack(player, ref backpack) || backpack == null)
-                return true;
-
-            uint pickupCrc = pickupItem.pItemData.itemID_gearCRC;
-            BackpackItem? existingBackpackItem = null;
-            bool hasExisting = backpack.TryGetBackpackItem(pickupItem.pItemData.slot, ref existingBackpackItem)
-                && existingBackpackItem != null && existingBackpackItem.Instance != null;
-            if (!hasExisting)
-                return true;
-
-            Item existingItem = existingBackpackItem!.Instance;
-            bool sameItem = existingItem.pItemData.itemID_gearCRC == pickupCrc;
-            if (!sameItem)
-                return true;
-            if (backpack.AmmoStorage == null)
-                return true;
-
-            bool resourcePack = kind == StackKind.ResourcePack;
-            AmmoType ammoType = (AmmoType)(resourcePack
-                ? ResourcePackOverflowPolicy.ResourcePackAmmoType
-                : ConsumableOverflowPolicy.ConsumableAmmoType);
-            float storedAmmo = backpack.AmmoStorage.GetAmmoInPack(ammoType);
-            float pickupAmmo = pickupItem.pItemData.custom.ammo;
-            bool regularInteraction = interaction.type == ePickupItemInteractionType.Pickup;
-            bool registryEnabled = enabled;
-            if (!StackPolicy.TryPlan(
-                    (int)pickupItem.pItemData.slot,
-                    true,
-                    regularInteraction,
-                    registryEnabled,
-                    hasExisting,
-                    sameItem,
-                    configuredLimit,
-                    storedAmmo,
-                    pickupAmmo,
-                    out StackPlan plan))
-                return true;
-
-            pItemData_Custom originalCustomData = pickupItem.GetCustomData();
-            return TryApplyPlan(
-                __instance,
-                backpack,
-                existingItem,
-                player,
-                backpack.AmmoStorage!,
-                pickupItem.pItemData.slot,
-                pickupItem.pItemData.itemID_gearCRC,
-                ammoType,
-                storedAmmo,
-                originalCustomData,
-                plan);
-        }
-        catch (Exception ex)
-        {
-            Plugin.LogWarningOnce("Stack evaluation failed before mutation; vanilla pickup continues: " + ex.GetType().Name + ": " + ex.Message);
-            return true;
-        }
-    }
-
-    private static bool TryApplyPlan(
-        LG_PickupItem_Sync sync,
-        PlayerBackpack backpack,
-        Item existingItem,
-        SNetwork.SNet_Player player,
-        PlayerAmmoStorage ammoStorage,
-        InventorySlot inventorySlot,
-        uint itemIdGearCrc,
-        AmmoType ammoType,
-        float originalStoredAmmo,
-        pItemData_Custom originalCustomData,
-        StackPlan plan)
-    {
-        pItemData_Custom retainedCustomData = originalCustomData;
-        retainedCustomData.ammo = plan.PickupAmmo;
-        bool customDataMutated = false;
-        bool existingRemoved = false;
-        bool overflowMutated = false;
-        try
-        {
-            customDataMutated = true;
-            sync.SetCustomData(retainedCustomData, true);
-            if (plan.RemoveExistingItem)
-            {
-                existingRemoved = true;
-                PlayerBackpackManager.MasterRemoveItem(existingItem, player);
-            }
-            else
-            {
-                if (plan.OverflowAmmo > 0f)
-                {
-                    overflowMutated = true;
-                    ammoStorage.SetAmmo(ammoType, plan.OverflowAmmo);
-                }
-            }
-            return true;
-        }
-        catch (Exception ex)
-        {
-            bool rollbackComplete = true;
-            if (overflowMutated)
-                try { ammoStorage.SetAmmo(ammoType, originalStoredAmmo); }
-                catch { rollbackComplete = false; }
-            if (existingRemoved)
-                try
-                {
-                    // Add back only when the native remove call failed before it
-                    // detached the instance. A successful native remove followed by
-                    // a later fault must not create a second duplicate item.
-                    BackpackItem? current = null;
-                    if (!backpack.TryGetBackpackItem(inventorySlot, itemIdGearCrc, ref current) || current == null || current.Instance == null)
-                        PlayerBackpackManager.MasterAddItem(existingItem, player);
-                }
-                catch { rollbackComplete = false; }
-            if (customDataMutated)
-                try { sync.SetCustomData(originalCustomData, true); }
-                catch { rollbackComplete = false; }
-            Plugin.LogWarningOnce("Stack transaction failed; vanilla pickup cancelled and rollbackComplete=" + rollbackComplete + " (" + ex.GetType().Name + ": " + ex.Message + ").");
-            return false;
-        }
-    }
 }

@@ -79,4 +79,46 @@ internal static class RefusalPendingPolicy
         // the reader of the request.
         return new RefusalRequest(true, interaction, owner, interactable, currentObject, slot, itemId, now);
     }
+
+    /// <summary>
+    /// Releases the request only for the live interaction and owner it was recorded for, while it
+    /// is at most maxAge old. Each refusal names the first check that failed.
+    /// </summary>
+    internal static RefusalConsumeOutcome TryConsume(
+        RefusalRequest pending,
+        nint interaction,
+        nint owner,
+        float now,
+        float maxAge,
+        out RefusalRequest consumed)
+    {
+        consumed = default;
+        if (!pending.Armed)
+        {
+            return RefusalConsumeOutcome.NotArmed;
+        }
+
+        if (interaction == IntPtr.Zero)
+        {
+            return RefusalConsumeOutcome.Unresolved;
+        }
+
+        if (interaction != pending.Interaction)
+        {
+            return RefusalConsumeOutcome.WrongInteraction;
+        }
+
+        if (owner != pending.Owner)
+        {
+            return RefusalConsumeOutcome.WrongOwner;
+        }
+
+        if (!PackShareSourcePolicy.IsFresh(now, pending.RaisedAt, maxAge))
+        {
+            return RefusalConsumeOutcome.Stale;
+        }
+
+        consumed = pending;
+        return RefusalConsumeOutcome.Consumed;
+    }
 }

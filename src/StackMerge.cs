@@ -180,7 +180,7 @@ namespace SelroTra.StackProMax
                     unusableReason = PackFallback.EmptySlot;
                 }
                 // The amount guard first: an unreadable incoming amount is never decided on.
-                PackVanillaVerdict packVerdict = PackQuotaPolicy.JudgeAmount(incomingAmmo) != PackVanillaVerdict.Decide
+                PackVanillaVerdict packVerdict = PackQuotaPolicy.JudgeAmount(incomingAmmo) != PackVanillaVerdict.Allow
                     ? PackVanillaVerdict.RefuseAmountUnknown
                     : unusableReason.HasValue
                         ? PackQuotaPolicy.Judge(
@@ -189,8 +189,8 @@ namespace SelroTra.StackProMax
                             storedSource != AmountSource.None,
                             incomingAmmo,
                             capacity)
-                        : PackVanillaVerdict.Decide;
-                if (unusableReason.HasValue || packVerdict != PackVanillaVerdict.Decide)
+                        : PackVanillaVerdict.Allow;
+                if (unusableReason.HasValue || packVerdict != PackVanillaVerdict.Allow)
                 {
                     // AmountUnreadable is its own exit only when the slot itself is usable. With a
                     // fallback reason, the exit comes from that reason instead.
@@ -381,7 +381,7 @@ namespace SelroTra.StackProMax
         {
             uint itemId = item.pItemData.itemID_gearCRC;
             string category = PackPickupRoutingPolicy.Category(exit);
-            string verdictText = verdict == PackVanillaVerdict.Decide
+            string verdictText = verdict == PackVanillaVerdict.Allow
                 ? "nothing in this slot can be merged into by this plugin"
                 : PackQuotaPolicy.Describe(verdict, fallback.GetValueOrDefault());
             string storedText = storedReadable && !float.IsNaN(storedAmmo) && !float.IsInfinity(storedAmmo)

@@ -33,8 +33,12 @@ internal static class StackPolicy
 {
     internal const int ResourcePackSlot = 4;
     internal const int ConsumableSlot = 5;
+    internal const int InLevelCarrySlot = 6;
     internal const int DefaultStackLimit = 6;
     internal const int MaximumStackLimit = 999;
+    /// <summary>
+    /// One full resource-pack unit is 20 ammo, so the default limit of 6 gives 120.
+    /// </summary>
     internal const float ResourcePackAmmoPerStack = 20f;
 
     internal static StackKind KindForSlot(int slot)
@@ -42,7 +46,8 @@ internal static class StackPolicy
         return slot switch
         {
             ResourcePackSlot => StackKind.ResourcePack,
-            ConsumableSlot => StackKind.Consumable,
+            // Slot 6 carries its count on the item itself, but stacks as a consumable too.
+            ConsumableSlot or InLevelCarrySlot => StackKind.Consumable,
             _ => StackKind.None,
         };
     }
@@ -119,4 +124,54 @@ internal static class StackPolicy
         plan = new StackPlan(kind, capacity, capacity, sum - capacity, removeExistingItem: false);
         return true;
     }
+
+    /// <summary>
+    /// The merge decision behind TryPlan: a full stack and a pickup that would overflow are
+    /// refusals of their own, and every other case TryPlan refuses is not applicable.
+    /// </summary>
+    internal static MergeDecision Evaluate(
+        int slot,
+        bool isHost,
+        bool isPickupInteraction,
+        bool featureEnabled,
+        bool hasBackpackItem,
+        bool itemIdsMatch,
+        int stackLimit,
+        float storedAmmo,
+        float incomingAmmo,
+        out StackPlan plan)
+    {
+        plan = default;
+        float capacity = CapacityFor(KindForSlot(slot), stackLimit);
+        // TryPlan also refuses a full stack, so the full case is told apart by planning the same
+        // pickup into an empty stack: only when that passes is the stored amount the reason.
+        if (capacity > 0f && float.IsFinite(storedAmmo) && storedAmmo >= capacity &&
+            TryPlan(slot, isHost, isPickupInteraction, featureEnabled, hasBackpackItem, itemIdsMatch, stackLimit, 0f, incomingAmmo, out _))
+        {
+            return MergeDecision.BlockStackFull;
+        }
+
+        if (!TryPlan(slot, isHost, isPickupInteraction, featureEnabled, hasBackpackItem, itemIdsMatch, stackLimit, storedAmmo, incomingAmmo, out StackPlan planned))
+        {
+            return MergeDecision.NotApplicable;
+        }
+
+        // An overflow plan keeps the carried item; the merge only runs when everything fits.
+        if (!planned.RemoveExistingItem)
+        {
+            return MergeDecision.BlockWouldOverflow;
+        }
+
+        plan = planned;
+        return MergeDecision.Merge;
+    }
+
+    /// <summary>Resource-pack ammo as uses of 20 ammo: 120 ammo is 6 uses.</summary>
+    internal static float ResourcePackUses(float ammo) => ammo / ResourcePackAmmoPerStack;
+
+    /// <summary>Resource-pack ammo as whole native packs of 100 ammo: 120 ammo is 1.2 packs.</summary>
+    internal static float ResourcePackPacks(float ammo) => ammo / AmmoCapPolicy.NativePackAmmoUnits;
+
+    internal static string DescribeKind(StackKind kind) =>
+        kind == StackKind.ResourcePack ? "resource pack" : "consumable";
 }

@@ -1,11 +1,5 @@
 namespace SelroTra.StackProMax
 {
-    internal interface IWieldRestoreProbe
-    {
-        WieldRestoreProbeResult TryRead(in PickupWieldRestoreEntry entry);
-        bool TrySyncWield(in PickupWieldRestoreEntry entry, out bool wieldedAfter, out bool pendingAfter);
-    }
-
     internal enum WieldRestoreDecision
     {
         Wait,
