@@ -125,8 +125,9 @@ public sealed class Plugin : BasePlugin
         bool consumableCeilingRefresh = Install(harmony, typeof(ConsumableCapRefreshPatch));
         Install(harmony, typeof(SplitHotkeyPatch));
         Install(harmony, typeof(PackHudSharePatch));
-        PackApplicationScope.Available = Install(harmony, typeof(PackApplicationApplyPackPatch))
-            & Install(harmony, typeof(PackApplicationApplyPackBotPatch));
+        bool applyScope = Install(harmony, typeof(PackApplicationApplyPackPatch));
+        bool botApplyScope = Install(harmony, typeof(PackApplicationApplyPackBotPatch));
+        PackApplicationScope.Available = applyScope && botApplyScope;
         bool playerShare = InstallChecked(harmony, typeof(PackSupplySharePatch),
             AccessTools.Method(typeof(PlayerAgent), nameof(PlayerAgent.GiveAmmoRel)), HarmonyTargetPolicy.CheckGiveAmmoRel);
         bool sentryShare = InstallChecked(harmony, typeof(PackSupplyShareSentryPatch),
