@@ -22,7 +22,7 @@ internal static class PackSupplyPolicy
     /// <summary>
     /// Converts a relative give amount from a giver pack ceiling back to the native one-pack basis.
     ///
-    /// <c>nativeRel = observedRel * packAmmoMaxCap / NativePackCeiling</c>
+    /// <c>nativeRel = observedRel * packAmmoMaxCap / NativePackAmmoUnits</c>
     ///
     /// Amounts at a non-raised ceiling are never converted.
     ///
