@@ -15,9 +15,7 @@ public static class DropItemApi
         if (!TryHeld(out PlayerBackpack? backpack, out ItemEquippable? item, out error))
             return false;
 
-        heldAmmo = PlayerAmmoStorage.PoolOf(item.pItemData.slot) is AmmoType pool
-            ? backpack.AmmoStorage.GetAmmoInPack(pool)
-            : item.GetCustomData().ammo;
+        heldAmmo = AmountOf(backpack, item);
         return true;
     }
 
@@ -25,8 +23,9 @@ public static class DropItemApi
     public static bool TryDropHeldAmount(float ammo, out float droppedAmmo, out string error)
     {
         droppedAmmo = 0f;
-        if (!TryGetHeldAmount(out float held, out error) || !TryHeld(out PlayerBackpack? backpack, out ItemEquippable? item, out error))
+        if (!TryHeld(out PlayerBackpack? backpack, out ItemEquippable? item, out error))
             return false;
+        float held = AmountOf(backpack, item);
         if (!(ammo > 0f))
         {
             error = "nothing to drop";
@@ -55,6 +54,11 @@ public static class DropItemApi
         StandInGame.Current.Place(StandInGame.CreateLike(item, droppedAmmo));
         return true;
     }
+
+    private static float AmountOf(PlayerBackpack backpack, Item item) =>
+        PlayerAmmoStorage.PoolOf(item.pItemData.slot) is AmmoType pool
+            ? backpack.AmmoStorage.GetAmmoInPack(pool)
+            : item.GetCustomData().ammo;
 
     private static bool TryHeld(
         [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out PlayerBackpack? backpack,
