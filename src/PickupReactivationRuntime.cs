@@ -421,22 +421,14 @@ internal static partial class PickupReactivationWatch
         private static bool TryComponent(WatchTarget target, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out Interact_Base? current)
         {
             current = null;
-            try
+            Interact_Base component = target.Component;
+            if (component == null || component.Pointer != target.ComponentPointer)
             {
-                Interact_Base component = target.Component;
-                if (component == null || component.Pointer != target.ComponentPointer)
-                {
-                    return false;
-                }
-
-                current = component;
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Plugin.LogDiagnostic("pickup.reactivation: the recorded interactable could not be re-resolved: " + ex.GetType().Name);
                 return false;
             }
+
+            current = component;
+            return true;
         }
     }
 }

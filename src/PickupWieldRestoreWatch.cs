@@ -313,21 +313,21 @@ internal static partial class PickupWieldRestoreWatch
         /// </summary>
         private WieldRestoreProbeResult TryRead(in PickupWieldRestoreEntry entry)
         {
-            LocalPlayerAgent? agent = Agent;
-            PlayerInventoryBase? inventory = agent == null ? null : agent.Inventory;
-            PlayerBackpack? backpack = PlayerBackpackManager.LocalBackpack;
+            var agent = Agent;
+            var inventory = agent == null ? null : agent.Inventory;
+            var backpack = PlayerBackpackManager.LocalBackpack;
             if (agent == null || inventory == null || backpack == null)
             {
                 return WieldRestoreProbeResult.Unreadable("the local agent, its inventory or the local backpack is not available");
             }
 
-            Item? item = SlotItem(backpack, entry);
-            ItemEquippable? equippable = item == null ? null : item.TryCast<ItemEquippable>();
-            ItemEquippable? queued = inventory.m_nextItemToWield;
-            bool pending = Same(queued, equippable);
+            var item = SlotItem(backpack, entry);
+            var equippable = item == null ? null : item.TryCast<ItemEquippable>();
+            var queued = inventory.m_nextItemToWield;
+            var pending = Same(queued, equippable);
             // The hand this merge emptied is the record's own slot: a baseline on another slot, or
             // a hand that now holds another slot, is the user's choice.
-            bool handElsewhere = inventory.WieldedItem != null && (int)inventory.WieldedSlot != entry.Slot;
+            var handElsewhere = inventory.WieldedItem != null && (int)inventory.WieldedSlot != entry.Slot;
             return new WieldRestoreProbeResult(
                 inventoryReadable: true,
                 slotItemPresent: item != null,
@@ -350,10 +350,10 @@ internal static partial class PickupWieldRestoreWatch
         {
             wieldedAfter = false;
             pendingAfter = false;
-            PlayerInventoryBase? inventory = Agent == null ? null : Agent.Inventory;
-            PlayerBackpack? backpack = PlayerBackpackManager.LocalBackpack;
-            Item? item = inventory == null || backpack == null ? null : SlotItem(backpack, entry);
-            ItemEquippable? equippable = item == null || item.pItemData.itemID_gearCRC != entry.ItemId
+            var inventory = Agent == null ? null : Agent.Inventory;
+            var backpack = PlayerBackpackManager.LocalBackpack;
+            var item = inventory == null || backpack == null ? null : SlotItem(backpack, entry);
+            var equippable = item == null || item.pItemData.itemID_gearCRC != entry.ItemId
                 ? null
                 : item.TryCast<ItemEquippable>();
             if (inventory == null || equippable == null)
@@ -369,7 +369,7 @@ internal static partial class PickupWieldRestoreWatch
 
         private static Item? SlotItem(PlayerBackpack backpack, in PickupWieldRestoreEntry entry)
         {
-            return backpack.TryGetBackpackItem((InventorySlot)entry.Slot, out BackpackItem? held) && held != null
+            return backpack.TryGetBackpackItem((InventorySlot)entry.Slot, out var held) && held != null
                 ? held.Instance
                 : null;
         }

@@ -115,8 +115,8 @@ public sealed class Plugin : BasePlugin
 
         // Each class is installed on its own, so one that cannot be installed is reported and left
         // out while the others still load.
-        if (!Install(harmony, typeof(PickupStackPatch)))
-            Install(harmony, typeof(PickupStackPatchByValue));
+        bool pickupStack = Install(harmony, typeof(PickupStackPatch))
+            || Install(harmony, typeof(PickupStackPatchByValue));
         Install(harmony, typeof(PickupMergeVerifyPatch));
         Install(harmony, typeof(ConsumptionSeamPatch));
         bool refusalRecovery = Install(harmony, typeof(PickupRefusalRecoveryPatch));
@@ -146,7 +146,7 @@ public sealed class Plugin : BasePlugin
             nameof(LevelGeneration.LG_PickupItem_Sync.AttemptInteract));
         // The pickup patch must be confirmed, because without it the plugin does nothing. A
         // missing patch makes loading fail instead.
-        if (pickupStackTarget is null || !HasOwnPatch(harmony, pickupStackTarget))
+        if (!pickupStack || pickupStackTarget is null || !HasOwnPatch(harmony, pickupStackTarget))
         {
             throw new InvalidOperationException(
                 "Required host pickup stacking patch was not installed.");

@@ -60,6 +60,7 @@ public class JobTests
         // The by-ref pickup prefix is in, so the by-value fallback is not.
         Assert.Single(Harmony.GetPatchInfo(targets[0])!.Prefixes);
         Assert.True(Plugin.ResourcePackExpansionEnabled && Plugin.ConsumableExpansionEnabled && Plugin.RefusalRecoveryAvailable);
+        Assert.DoesNotContain("was not installed", TestHost.LoadLog);
     }
 
     [Fact]
@@ -269,9 +270,23 @@ public class JobTests
         game.Apply("teammate");
         Assert.Equal(20f, game.TeammateAgent.Health, 3);
 
+        game.Carry(4, 120, "disinfection");
+        game.Wield(4);
+        game.Frame(1, 0.5f);
+        game.Apply("teammate");
+        Assert.Equal(20f, game.TeammateAgent.Disinfection, 3);
+
         // Outside a pack application the game's own share stays as it was passed.
         game.TeammateAgent.GiveHealth(game.HostAgent, 0.1f);
         Assert.Equal(30f, game.TeammateAgent.Health, 3);
+
+        // The teammate's pack of 120 raises its ceiling; its bot application still gives one native pack.
+        game.Place(4, 20);
+        game.Pickup(teammate: true);
+        Assert.Equal(120f, game.TeammateBackpack.AmmoStorage.GetInventorySlotAmmo(AmmoType.ResourcePackRel).AmmoMaxCap);
+        game.Apply("bot");
+        foreach (AmmoType type in new[] { AmmoType.Standard, AmmoType.Special, AmmoType.Class })
+            Assert.Equal(20f, Pool(game, type), 3);
     }
 
     [Fact]
