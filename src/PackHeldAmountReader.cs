@@ -1,6 +1,4 @@
 using Player;
-using MaxPlayerStorage = Player.PlayerAmmoStorage;
-using MaxItem = Player.BackpackItem;
 
 namespace SelroTra.StackProMax;
 
@@ -12,7 +10,7 @@ internal static class PackHeldAmountReader
     /// <summary>
     /// The carried stock: the shared pool beside the carried instance's own custom ammo (PackHeldAmountPolicy.Resolve).
     /// </summary>
-    internal static PackHeldAmount Read(MaxPlayerStorage? storage, MaxItem? existing, bool hasItem)
+    internal static PackHeldAmount Read(PlayerAmmoStorage? storage, BackpackItem? existing, bool hasItem)
     {
         // Starts as NaN, so a skipped or failed read stays unreadable instead of looking like an
         // empty 0.
