@@ -242,13 +242,13 @@ namespace SelroTra.StackProMax
             }
 
             bool active;
-            bool alive;
-            string error;
+            bool enabled;
+            string detail;
             try
             {
-                // A false return leaves active and alive unread, so Unavailable is reported
+                // A false return leaves active and enabled unread, so Unavailable is reported
                 // instead of Failed.
-                if (!selection.Reactivate(out active, out alive))
+                if (!selection.Reactivate(out active, out enabled))
                 {
                     return new RefusalRecoveryResult(
                         selectionResult.Outcome,
@@ -266,15 +266,15 @@ namespace SelroTra.StackProMax
 
             // Success and failure both carry the flags observed right after SetActive(true), e.g.
             // "IsActive=True, enabled=False (selection: ...)" for Failed.
-            error = "IsActive=" + active + ", enabled=" + alive + " (selection: " + selectionResult.Detail + ")";
+            detail = "IsActive=" + active + ", enabled=" + enabled + " (selection: " + selectionResult.Detail + ")";
             // Both flags must hold. SetActive returning without an exception is not taken as
             // proof.
-            if (!(active && alive))
+            if (!(active && enabled))
             {
-                return new RefusalRecoveryResult(selectionResult.Outcome, RefusalReactivation.Failed, error);
+                return new RefusalRecoveryResult(selectionResult.Outcome, RefusalReactivation.Failed, detail);
             }
 
-            return new RefusalRecoveryResult(selectionResult.Outcome, RefusalReactivation.Reactivated, error);
+            return new RefusalRecoveryResult(selectionResult.Outcome, RefusalReactivation.Reactivated, detail);
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace SelroTra.StackProMax
                 // Identity is re-read live. A null interaction gives a zero pointer, which
                 // TryConsume compares against the recorded one.
                 PlayerInteraction interaction = ResolveInteraction(LocalPlayer());
-                IntPtr current = interaction == null ? IntPtr.Zero : interaction.Pointer;
+                IntPtr interactionPointer = interaction == null ? IntPtr.Zero : interaction.Pointer;
                 IntPtr owner = IntPtr.Zero;
                 try
                 {
@@ -452,7 +452,7 @@ namespace SelroTra.StackProMax
 
                 RefusalRequest consumed;
                 RefusalConsumeOutcome consume = RefusalPendingPolicy.TryConsume(
-                    pending, current, owner, Now(), 0.5f, out consumed);
+                    pending, interactionPointer, owner, Now(), RefusalPendingPolicy.DefaultMaxAgeSeconds, out consumed);
 
                 // A dropped request is not put back. The slot was already cleared, so the next
                 // refusal starts fresh.
@@ -461,7 +461,7 @@ namespace SelroTra.StackProMax
                     Plugin.LogThrottled("pickup.reset.dropped", 3f,
                         "a refused pickup's deferred reset was dropped (" + consume + "): it was recorded for interaction "
                         + "#" + pending.Interaction.ToInt64() + " owner #" + pending.Owner.ToInt64() + " (slot " + pending.Slot + ", item " + pending.ItemId + ") "
-                        + "but the live one is #" + current.ToInt64() + " owner #" + owner.ToInt64() + ". Nothing was touched; the world item is unaffected.");
+                        + "but the live one is #" + interactionPointer.ToInt64() + " owner #" + owner.ToInt64() + ". Nothing was touched; the world item is unaffected.");
                     return;
                 }
 
