@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Il2CppInterop.Runtime.InteropTypes;
 using LevelGeneration;
 
 namespace SelroTra.StackProMax;
@@ -68,16 +67,16 @@ internal static partial class PickupReactivationWatch
 
             // The interactable in reach is resolved the same way the refusal flow resolves it,
             // so both agree about which interactable the attempt was aimed at.
-            PlayerInteraction? resolver = PickupRefusalFlow.ResolveInteraction(PickupRefusalFlow.LocalPlayer());
+            PlayerInteraction? playerInteraction = PickupRefusalFlow.ResolveInteraction(PickupRefusalFlow.LocalPlayer());
 
-            if (resolver == null)
+            if (playerInteraction == null)
             {
                 return;
             }
 
             // The record ties this sync to whatever the local player has best-selected at this
             // moment. TryRead later re-resolves it before anything is touched.
-            IInteractable? best = resolver.m_bestSelectedInteract;
+            IInteractable? best = playerInteraction.m_bestSelectedInteract;
 
             if (best == null)
             {
@@ -105,7 +104,7 @@ internal static partial class PickupReactivationWatch
             // The sync's native IL2CPP address serves as the record's identity. If Clock() returns
             // NaN the record is still armed, and the first pass drops it as Unknown.
             PickupReactivationEntry entry = new(
-                ((Il2CppObjectBase)sync).Pointer,
+                sync.Pointer,
                 item.pItemData.itemID_gearCRC,
                 (int)item.pItemData.slot,
                 Clock(),
@@ -228,22 +227,19 @@ internal static partial class PickupReactivationWatch
 
                 // The call returning does not promise the interact is usable, so a revival that
                 // did not take is reported once.
-                string failedKey = "pickup.reactivated.failed";
                 // Every failed revival uses this one fixed key.
                 Plugin.LogWarningOnce(
-                    failedKey,
+                    "pickup.reactivated.failed",
                     $"A pickup left {where} disabled and the revival did not take: SetActive(true) -> IsActive={step.IsActiveAfter}, " +
                     $"enabled={step.IsEnabledAfter} after {step.WaitedSeconds:F2}s ({step.Detail}). The world item is untouched and " +
                     "nothing was merged, but that item may remain un-interactable until it is looked at again.");
                 return;
 
             case ReactivationDecision.Threw:
-                string throwKey = "pickup.reactivated.throw";
-                float throwInterval = 5.0f;
                 // All throwing revivals share one key and a 5-second throttle.
                 Plugin.LogThrottled(
-                    throwKey,
-                    throwInterval,
+                    "pickup.reactivated.throw",
+                    5.0f,
                     $"The revival of {where} threw and was caught ({step.Detail}); the item toggles itself again on the next look. " +
                     "Nothing was merged or removed.");
                 return;
