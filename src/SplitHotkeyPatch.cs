@@ -172,8 +172,7 @@ internal static class SplitFeature
     {
         try
         {
-            // Inventory is reached through the PlayerAgent cast.
-            var inventory = agent == null ? null : ((PlayerAgent)agent).Inventory;
+            var inventory = agent == null ? null : agent.Inventory;
             return inventory == null ? "unavailable" : inventory.WieldedSlot.ToString();
         }
         catch (Exception ex)
@@ -184,7 +183,7 @@ internal static class SplitFeature
 
     private static void TrySplit(LocalPlayerAgent agent)
     {
-        var inventory = ((PlayerAgent)agent).Inventory;
+        var inventory = agent.Inventory;
         if (inventory == null)
         {
             Plugin.LogThrottled("split.noinventory", 3f, "Split skipped: the local inventory is not available yet.");
@@ -218,7 +217,7 @@ internal static class SplitFeature
             {
                 // This branch is reached only below one whole use, e.g. 15 ammo gives floor(15/20)
                 // = 0 uses.
-                var uses = (float)System.Math.Floor(heldAmmo / 20f);
+                var uses = (float)System.Math.Floor(heldAmmo / StackPolicy.ResourcePackAmmoPerStack);
                 Plugin.LogThrottled(
                     "split.uses",
                     1f,

@@ -41,8 +41,8 @@ internal static class SplitPolicy
         // consumables.
         return slot switch
         {
-            4 => SplitKind.ResourcePack,
-            5 or 6 => SplitKind.Consumable,
+            StackPolicy.ResourcePackSlot => SplitKind.ResourcePack,
+            StackPolicy.ConsumableSlot or StackPolicy.InLevelCarrySlot => SplitKind.Consumable,
             _ => SplitKind.None,
         };
     }
@@ -55,7 +55,7 @@ internal static class SplitPolicy
         // A zero unit marks "no split" and makes TryPlan refuse.
         return kind switch
         {
-            SplitKind.ResourcePack => 20f,
+            SplitKind.ResourcePack => StackPolicy.ResourcePackAmmoPerStack,
             SplitKind.Consumable => 1f,
             _ => 0f,
         };
