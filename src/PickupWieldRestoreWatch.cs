@@ -190,11 +190,10 @@ internal static partial class PickupWieldRestoreWatch
                 else
                 {
                     // One call was made and the read-back does not show the item in hand yet.
-                    const string id = "wield.restore.pending";
                     // Throttled to once per 2s, since several merges in a row can each end this
                     // way.
                     Plugin.LogThrottled(
-                        id,
+                        "wield.restore.pending",
                         2f,
                         "wield.restore: " + item + " - the one native SyncWieldItem call was made after " + step.WaitedSeconds.ToString("F2") +
                         "s but the " +
@@ -206,10 +205,9 @@ internal static partial class PickupWieldRestoreWatch
                 break;
 
             case WieldRestoreDecision.Threw:
-                const string threwId = "wield.restore.throw";
                 // Logged once per id, however many calls throw.
                 Plugin.LogWarningOnce(
-                    threwId,
+                    "wield.restore.throw",
                     "wield.restore: the one native SyncWieldItem call for " + item + " threw and was caught (" + step.Detail + "). The item " +
                     "stays in the slot and no value was written by this plugin; select the slot to pick it up by hand.");
                 break;
@@ -217,10 +215,9 @@ internal static partial class PickupWieldRestoreWatch
             default:
                 if (step.Reason == WieldRestoreDropReason.Expired)
                 {
-                    const string expiredId = "wield.restore.expired";
                     // Throttled to once per 2s under one id for all expired records.
                     Plugin.LogThrottled(
-                        expiredId,
+                        "wield.restore.expired",
                         2f,
                         "wield.restore: " + item + " stays in the backpack and was NOT equipped - the native guard stayed closed for the " +
                         "whole " + step.WaitedSeconds.ToString("F2") + "s window (" + step.Detail + "). Nothing was written and nothing is retried; " +
