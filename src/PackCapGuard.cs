@@ -71,27 +71,27 @@ internal static class PackCapGuard
 
             // True only when the slot has a carried item with a live instance; the reader skips
             // the item read otherwise.
-            var yieldItem = backpack!.TryGetBackpackItem(InventorySlot.ResourcePack, out var existing)
+            var hasItem = backpack!.TryGetBackpackItem(InventorySlot.ResourcePack, out var existing)
                 && existing != null
                 && existing.Instance != null;
-            var held = PackHeldAmountReader.Read(storage, existing, yieldItem);
+            var held = PackHeldAmountReader.Read(storage, existing, hasItem);
             PackHeldAmountDiagnostics.Note(held, "ceiling");
-            float poolAmmo = held.Amount;
-            if (!PackCeilingPolicy.HeldAmountUsable(poolAmmo))
+            float heldAmmo = held.Amount;
+            if (!PackCeilingPolicy.HeldAmountUsable(heldAmmo))
             {
                 // An unreadable amount is not an empty stack: leave the slot's current ceiling untouched.
                 var unknownPoolKey = "packcap.pool.unknown";
-                var unknownPoolMssage =
+                var unknownPoolMessage =
                     "The carried amount of this resource-pack slot could not be read (neither the slot's pool nor the " +
                     "carried item), so StackProMax keeps the slot's current AmmoMaxCap (" +
                     slot.AmmoMaxCap.ToString("F0") +
                     ") instead of resolving a new one - nothing is lowered and nothing already carried is trimmed. " +
                     "Pickups are still judged against the configured limit and fail closed while the carried amount is unreadable.";
-                Plugin.LogWarningOnce(unknownPoolKey, unknownPoolMssage);
+                Plugin.LogWarningOnce(unknownPoolKey, unknownPoolMessage);
                 return false;
             }
 
-            float ceiling = PackCeilingPolicy.Resolve(featureEnabled, stackLimit, poolAmmo);
+            float ceiling = PackCeilingPolicy.Resolve(featureEnabled, stackLimit, heldAmmo);
             // Resolve returns NaN for an unreadable amount. A zero or negative ceiling is also
             // never written.
             if (!float.IsFinite(ceiling) || ceiling <= 0f)
@@ -131,19 +131,19 @@ internal static class PackCapGuard
                 float configuredCapacity = StackPolicy.CapacityFor(StackKind.ResourcePack, stackLimit);
                 Plugin.LogInfo(
                     $"pack ceiling ({reason}): expansion={expansionEnabled}, enabled={featureEnabled}, limit={stackLimit} uses, " +
-                    $"configuredCapacity={configuredCapacity:F0} ammo (one use = {20f:F0} ammo), " +
-                    $"held={poolAmmo:F0} ammo = {StackPolicy.ResourcePackUses(poolAmmo):F2} uses (source={held.Source}), applied AmmoMaxCap={slot.AmmoMaxCap:F0}, " +
-                    $"BulletsMaxCap={slot.BulletsMaxCap} (native one-pack ceiling {100f:F0}, " +
+                    $"configuredCapacity={configuredCapacity:F0} ammo (one use = {StackPolicy.ResourcePackAmmoPerStack:F0} ammo), " +
+                    $"held={heldAmmo:F0} ammo = {StackPolicy.ResourcePackUses(heldAmmo):F2} uses (source={held.Source}), applied AmmoMaxCap={slot.AmmoMaxCap:F0}, " +
+                    $"BulletsMaxCap={slot.BulletsMaxCap} (native one-pack ceiling {AmmoCapPolicy.NativePackAmmoUnits:F0}, " +
                     $"raised={PackCeilingPolicy.IsRaised(slot.AmmoMaxCap)}, " +
-                    $"overLimit={(configuredCapacity > 0f && poolAmmo > configuredCapacity + 0.0001f)}).");
+                    $"overLimit={(configuredCapacity > 0f && heldAmmo > configuredCapacity + 0.0001f)}).");
             }
 
             // A stack above the native one pack while the expansion is disabled is kept, not trimmed; say so once.
-            if (!expansionEnabled && PackCeilingPolicy.IsRaised(poolAmmo))
+            if (!expansionEnabled && PackCeilingPolicy.IsRaised(heldAmmo))
             {
                 var overLimitKey = "packcap.expansion.disabled.overlimit";
                 var message =
-                    $"A resource-pack stack of {poolAmmo:F0} units is still carried while the stacking expansion is disabled; the slot's " +
+                    $"A resource-pack stack of {heldAmmo:F0} units is still carried while the stacking expansion is disabled; the slot's " +
                     $"AmmoMaxCap stays at max(held, native one pack) = {slot.AmmoMaxCap:F0} and is NOT trimmed, so nothing already " +
                     "carried is destroyed. While that ceiling is above the native one pack, a resource pack this player gives to a teammate or to a sentry is still paid on the cap-normalised basis (yield = 20 units x one pack / ceiling, i.e. reduced) because the supply-share conversion is not installed; the drain of the carried stack itself is unaffected.";
                 Plugin.LogWarningOnce(overLimitKey, message);
@@ -204,7 +204,7 @@ internal static class PackCapGuard
     /// <summary>
     /// Falls back to 6 uses when the config entry is absent.
     /// </summary>
-    internal static int CurrentLimit() => Plugin.ResourcePackStackLimit?.Value ?? 6;
+    internal static int CurrentLimit() => Plugin.ResourcePackStackLimit?.Value ?? StackPolicy.DefaultStackLimit;
 }
 
 /// <summary>

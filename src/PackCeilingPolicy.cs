@@ -22,18 +22,18 @@ internal static class PackCeilingPolicy
     /// <summary>
     /// Whether the carried amount was actually read: finite and not negative.
     /// </summary>
-    internal static bool HeldAmountUsable(float poolAmmo)
+    internal static bool HeldAmountUsable(float heldAmmo)
     {
-        return float.IsFinite(poolAmmo) && poolAmmo >= 0f;
+        return float.IsFinite(heldAmmo) && heldAmmo >= 0f;
     }
 
     /// <summary>
     /// The slot's new <c>AmmoMaxCap</c>. NaN means "leave the slot untouched": an unreadable amount must not resolve a
     /// ceiling.
     /// </summary>
-    internal static float Resolve(bool featureEnabled, int stackLimit, float poolAmmo)
+    internal static float Resolve(bool featureEnabled, int stackLimit, float heldAmmo)
     {
-        if (!HeldAmountUsable(poolAmmo))
+        if (!HeldAmountUsable(heldAmmo))
         {
             return float.NaN;
         }
@@ -44,7 +44,7 @@ internal static class PackCeilingPolicy
             ? StackPolicy.CapacityFor(StackKind.ResourcePack, stackLimit)
             : 0f;
         // 100 is the native one-pack ceiling.
-        return AmmoCapPolicy.DesiredCap(nominal, poolAmmo, 100f);
+        return AmmoCapPolicy.DesiredCap(nominal, heldAmmo, AmmoCapPolicy.NativePackAmmoUnits);
     }
 
     /// <summary>
