@@ -181,20 +181,20 @@ internal static class PackQuotaPolicy
 
         // The float is divided in double and rounded up: 45 units is 2.25 applications and shows
         // 3, exactly 40 shows 2, and 0.5 units shows 1.
-        double attacks = Math.Ceiling(ammo / 20.0);
+        double uses = Math.Ceiling(ammo / (double)StackPolicy.ResourcePackAmmoPerStack);
 
-        if (attacks < 1.0)
+        if (uses < 1.0)
         {
-            attacks = 1.0;
+            uses = 1.0;
         }
 
         // Large amounts stop at the tooltip limit, so 25000 units (1250 uses) shows 999. The clamp
         // also keeps the int cast below in range for very large floats.
-        if (attacks > 999.0)
+        if (uses > 999.0)
         {
             return 999;
         }
 
-        return (int)attacks;
+        return (int)uses;
     }
 }
