@@ -80,7 +80,7 @@ internal static class PackConsumablePackShare
 
             // The owner's lookup is read only for the log line. A giver without an owner logs 0,
             // printed in hex like the others.
-            ulong giverLookup = giverAgent.Owner != null ? (ulong)giverAgent.Owner.Lookup : 0UL;
+            ulong giverLookup = giverAgent.Owner != null ? giverAgent.Owner.Lookup : 0UL;
 
             Plugin.LogDiagnostic(
                 $"{channel}: relative amount converted back to the native one-pack basis: giver={giverLookup:X}, " +

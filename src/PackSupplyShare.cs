@@ -59,7 +59,7 @@ internal static class PackSupplyShare
                 return false;
             }
 
-            ulong giverLookup = giverAgent.Owner != null ? (ulong)giverAgent.Owner.Lookup : 0UL;
+            ulong giverLookup = giverAgent.Owner != null ? giverAgent.Owner.Lookup : 0UL;
 
             Plugin.LogDiagnostic(
                 $"pack supply share converted back to the native one-pack basis: receiver={receiverKind}, " +
