@@ -32,7 +32,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J01_Load_BindsTheConfigAndInstallsEveryPatch()
+    public void Load_BindsTheConfigAndInstallsEveryPatch()
     {
         TestHost.NewLevel();
 
@@ -64,7 +64,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_ConfigHotReload_AppliesTheEditedLimitToTheNextHostPickup()
+    public void ConfigHotReload_AppliesTheEditedLimitToTheNextHostPickup()
     {
         StandInGame game = TestHost.NewLevel();
         try
@@ -84,7 +84,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_ResourcePackMerge_MovesTheSumIntoTheRaisedSlotAndReadsItBack()
+    public void ResourcePackMerge_MovesTheSumIntoTheRaisedSlotAndReadsItBack()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 60);
@@ -101,7 +101,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_ConsumableMerge_StacksSlotsFiveAndSixButNotOneShots()
+    public void ConsumableMerge_StacksSlotsFiveAndSixButNotOneShots()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(5, 3);
@@ -129,7 +129,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_TopUp_AbsorbsWholeUsesAndLeavesTheRestOnTheGround()
+    public void TopUp_AbsorbsWholeUsesAndLeavesTheRestOnTheGround()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 90);
@@ -145,7 +145,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_FullStack_IsExchangedLocallyAndRefusedForARemoteConsumable()
+    public void FullStack_IsExchangedLocallyAndRefusedForARemoteConsumable()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 120);
@@ -156,15 +156,15 @@ public class JobTests
         Assert.Contains("pickup.full.applied: slot 4, itemId 101, held 120 -> 40 (pool)", TestHost.Log);
 
         game = TestHost.NewLevel();
-        PlayerAmmoStorage teammate = game.TeammateBackpack.AmmoStorage;
+        PlayerAmmoStorage teammateStorage = game.TeammateBackpack.AmmoStorage;
         game.Place(5, 5);
         game.Pickup(teammate: true);
         game.Place(5, 1);
         game.Pickup(teammate: true);
-        Assert.Equal(6f, teammate.GetAmmoInPack(AmmoType.CurrentConsumable));
+        Assert.Equal(6f, teammateStorage.GetAmmoInPack(AmmoType.CurrentConsumable));
         LG_PickupItem_Sync refused = game.Place(5, 1);
         game.Pickup(teammate: true);
-        Assert.Equal(6f, teammate.GetAmmoInPack(AmmoType.CurrentConsumable));
+        Assert.Equal(6f, teammateStorage.GetAmmoInPack(AmmoType.CurrentConsumable));
         Assert.Equal(ePickupItemStatus.PlacedInLevel, refused.GetCurrentState().status);
         Assert.Contains("pickup not merged: the consumable stack in slot 5 already holds 6", TestHost.Log);
     }
@@ -173,7 +173,7 @@ public class JobTests
     [InlineData(null, 40f, "ammo", "exit EmptySlot")]
     [InlineData(60f, 20f, "health", "exit DifferentItem")]
     [InlineData(60f, 0f, "ammo", "exit AmountUnreadable")]
-    public void J07_PackHandBack_LetsTheGamesPickupRunAndLogsTheExit(float? carried, float placed, string kind, string exit)
+    public void PackHandBack_LetsTheGamesPickupRunAndLogsTheExit(float? carried, float placed, string kind, string exit)
     {
         StandInGame game = TestHost.NewLevel();
         if (carried is float amount)
@@ -189,7 +189,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_RefusalRecovery_ClearsTheSelectionAndRevivesTheItemNextFrame()
+    public void RefusalRecovery_ClearsTheSelectionAndRevivesTheItemNextFrame()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 100);
@@ -207,7 +207,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_ReactivationWatch_RevivesAnItemNothingElseRevived()
+    public void ReactivationWatch_RevivesAnItemNothingElseRevived()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 100);
@@ -223,7 +223,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_WieldRestore_WieldsTheMergedStackAgainAfterTheSettleTime()
+    public void WieldRestore_WieldsTheMergedStackAgainAfterTheSettleTime()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(5, 3);
@@ -242,7 +242,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_ConsumptionSeam_KeepsTheLogicalAmountAboveTheCeiling()
+    public void ConsumptionSeam_KeepsTheLogicalAmountAboveTheCeiling()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(5, 8);
@@ -255,7 +255,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_PackGifts_UseTheNativeOnePackShare()
+    public void PackGifts_UseTheNativeOnePackShare()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 120);
@@ -290,7 +290,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_PackBar_ShowsUsesOverFive()
+    public void PackBar_ShowsUsesOverFive()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 100);
@@ -302,7 +302,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_SplitHotkey_DropsHalfForTheHostOnly()
+    public void SplitHotkey_DropsHalfForTheHostOnly()
     {
         StandInGame game = TestHost.NewLevel();
         game.Carry(4, 120);
@@ -338,7 +338,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_CeilingRefresh_FollowsTheConfigEverySecond()
+    public void CeilingRefresh_FollowsTheConfigEverySecond()
     {
         StandInGame game = TestHost.NewLevel();
         try
@@ -364,7 +364,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_Client_LeavesThePickupToTheGame()
+    public void Client_LeavesThePickupToTheGame()
     {
         StandInGame game = TestHost.NewLevel(host: false);
         game.Carry(4, 60);

@@ -31,11 +31,11 @@ public class RecoveryRuleTests
         }
     }
 
-    private static Func<RefusalSelectionState> St(bool owner = true, bool best = false, bool current = false,
+    private static Func<RefusalSelectionState> SelectionRead(bool owner = true, bool best = false, bool current = false,
         bool bestRefused = false, bool currentRefused = false, bool available = true, bool active = false, bool enabled = false) =>
         () => new RefusalSelectionState(owner, best, current, bestRefused, currentRefused, false, false, available, active, enabled, "s");
 
-    private static readonly Func<RefusalSelectionState> Pinned = St(best: true, current: true, bestRefused: true, currentRefused: true);
+    private static readonly Func<RefusalSelectionState> Pinned = SelectionRead(best: true, current: true, bestRefused: true, currentRefused: true);
     private static readonly Func<RefusalSelectionState> Throws = () => throw new InvalidOperationException("gone");
 
     [Fact]
@@ -52,7 +52,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_OwnerMismatch_TouchesNothing()
     {
-        var selection = new FakeSelection(St(owner: false, best: true, current: true, bestRefused: true, currentRefused: true));
+        var selection = new FakeSelection(SelectionRead(owner: false, best: true, current: true, bestRefused: true, currentRefused: true));
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -64,7 +64,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_AlreadyFree_StillRevivesTheInteractable()
     {
-        var selection = new FakeSelection(St());
+        var selection = new FakeSelection(SelectionRead());
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -76,7 +76,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_SelectionMovedOn_IsLeftAloneAndAUsableInteractableIsNotRevived()
     {
-        var selection = new FakeSelection(St(best: true, current: true, active: true, enabled: true));
+        var selection = new FakeSelection(SelectionRead(best: true, current: true, active: true, enabled: true));
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -88,7 +88,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_UnselectReleases_WithoutClearingTheObject()
     {
-        var selection = new FakeSelection(Pinned, St());
+        var selection = new FakeSelection(Pinned, SelectionRead());
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -99,7 +99,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_UnselectThenClearObject_AndARevivalThatLeavesItDisabledFails()
     {
-        var selection = new FakeSelection(Pinned, Pinned, St()) { Revival = (true, true, false) };
+        var selection = new FakeSelection(Pinned, Pinned, SelectionRead()) { Revival = (true, true, false) };
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -111,7 +111,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_CurrentObjectNotTheRefusedOne_IsNeverCleared()
     {
-        var selection = new FakeSelection(Pinned, St(best: true, current: true, bestRefused: true));
+        var selection = new FakeSelection(Pinned, SelectionRead(best: true, current: true, bestRefused: true));
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -145,7 +145,7 @@ public class RecoveryRuleTests
     [Fact]
     public void Step_InteractableNotResolvable_IsNotRevived()
     {
-        var selection = new FakeSelection(St(available: false));
+        var selection = new FakeSelection(SelectionRead(available: false));
 
         RefusalRecoveryResult result = PickupRefusalPolicy.Step(selection, true);
 
@@ -164,9 +164,9 @@ public class RecoveryRuleTests
         public bool TryReactivate(in PickupReactivationEntry entry, out bool isActiveAfter, out bool isEnabledAfter)
         {
             Revives++;
-            var r = Revival();
-            (isActiveAfter, isEnabledAfter) = (r.Active, r.Enabled);
-            return r.Ok;
+            var revival = Revival();
+            (isActiveAfter, isEnabledAfter) = (revival.Active, revival.Enabled);
+            return revival.Ok;
         }
     }
 
@@ -270,7 +270,7 @@ public class RecoveryRuleTests
         }
     }
 
-    private static Func<WieldRestoreProbeResult> Inv(bool switched = false) =>
+    private static Func<WieldRestoreProbeResult> WieldRead(bool switched = false) =>
         () => new WieldRestoreProbeResult(true, true, true, true, false, false, false, switched, true, true, "i");
 
     private static PickupWieldRestoreQueue WieldQueue(params nint[] syncs)
@@ -285,7 +285,7 @@ public class RecoveryRuleTests
     public void WieldRestore_ThrowingRead_DropsThatEntryAsUnreachableAndAppliesTheOther()
     {
         var probe = new FakeWield();
-        probe.Reads[1] = Inv();
+        probe.Reads[1] = WieldRead();
         probe.Reads[2] = () => throw new InvalidOperationException("gone");
         var queue = WieldQueue(1, 2);
         var steps = new List<WieldRestoreStep>();
@@ -302,7 +302,7 @@ public class RecoveryRuleTests
     public void WieldRestore_ThrowingWieldCall_IsAThrewStep()
     {
         var probe = new FakeWield { Wield = () => throw new InvalidOperationException("boom") };
-        probe.Reads[1] = Inv();
+        probe.Reads[1] = WieldRead();
         var queue = WieldQueue(1);
         var steps = new List<WieldRestoreStep>();
 
@@ -317,7 +317,7 @@ public class RecoveryRuleTests
     public void WieldRestore_WaitsBeforeTheSettleTimeAndAppliesAtIt()
     {
         var probe = new FakeWield();
-        probe.Reads[1] = Inv();
+        probe.Reads[1] = WieldRead();
         var queue = WieldQueue(1);
         var steps = new List<WieldRestoreStep>();
 
@@ -334,7 +334,7 @@ public class RecoveryRuleTests
     public void WieldRestore_UserSlotSwitchInsideTheSettle_EndsTheRecordWithoutACall()
     {
         var probe = new FakeWield();
-        probe.Reads[1] = Inv(switched: true);
+        probe.Reads[1] = WieldRead(switched: true);
         var steps = new List<WieldRestoreStep>();
 
         PickupWieldRestorePolicy.RunOnce(0.1f, WieldQueue(1), probe, steps);

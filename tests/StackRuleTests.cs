@@ -101,11 +101,11 @@ public class StackRuleTests
     public void OverflowDecide_AbsorbsOnlyWholeSteps(float stored, float incoming, float capacity, float unit,
         string expected, float absorb, float remainder)
     {
-        OverflowDecision d = OverflowPolicy.Decide(stored, incoming, capacity, unit);
+        OverflowDecision decision = OverflowPolicy.Decide(stored, incoming, capacity, unit);
 
-        Assert.Equal(expected, d.Outcome.ToString());
-        Assert.Equal(absorb, d.Absorb);
-        Assert.Equal(remainder, d.Remainder);
+        Assert.Equal(expected, decision.Outcome.ToString());
+        Assert.Equal(absorb, decision.Absorb);
+        Assert.Equal(remainder, decision.Remainder);
     }
 
     [Theory]
