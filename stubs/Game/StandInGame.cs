@@ -202,10 +202,10 @@ public sealed class StandInGame
         text.AppendLine("level: " + (Level.Count == 0 ? "empty" : string.Join("; ", Level.Select((sync, index) =>
             "[" + index + "] " + Describe(sync.item) + " = " + Format(sync.GetCustomData().ammo) + " " + sync.GetCurrentState().status +
             ", interaction active=" + sync.Interact.IsActive))));
-        PlayerAmmoStorage teammate = TeammateBackpack.AmmoStorage;
-        text.AppendLine("teammate: " + DescribeSlots(TeammateBackpack) + ", pack " + DescribePool(teammate, AmmoType.ResourcePackRel) +
-            ", ammo " + Format(teammate.GetAmmoInPack(AmmoType.Standard)) + "/" + Format(teammate.GetAmmoInPack(AmmoType.Special)) + "/" +
-            Format(teammate.GetAmmoInPack(AmmoType.Class)) + ", health +" + Format(TeammateAgent.Health) +
+        PlayerAmmoStorage teammateStorage = TeammateBackpack.AmmoStorage;
+        text.AppendLine("teammate: " + DescribeSlots(TeammateBackpack) + ", pack " + DescribePool(teammateStorage, AmmoType.ResourcePackRel) +
+            ", ammo " + Format(teammateStorage.GetAmmoInPack(AmmoType.Standard)) + "/" + Format(teammateStorage.GetAmmoInPack(AmmoType.Special)) + "/" +
+            Format(teammateStorage.GetAmmoInPack(AmmoType.Class)) + ", health +" + Format(TeammateAgent.Health) +
             ", disinfection +" + Format(TeammateAgent.Disinfection));
         text.Append("sentry: ammo +" + Format(Sentry.Ammo));
         return text.ToString();
