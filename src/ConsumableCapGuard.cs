@@ -12,9 +12,9 @@ internal static partial class ConsumableCapGuard
     /// postfix.
     /// </summary>
     private const float RefreshSeconds = 1f;
-    private const AmmoType ConsumableAmmo = (AmmoType)5;
-    private const InventorySlot SharedPoolSlot = (InventorySlot)5;
-    private const InventorySlot OwnItemSlot = (InventorySlot)6;
+    private const AmmoType ConsumableAmmo = AmmoType.CurrentConsumable;
+    private const InventorySlot SharedPoolSlot = InventorySlot.Consumable;
+    private const InventorySlot OwnItemSlot = InventorySlot.InLevelCarry;
 
     private static float _nextRefreshTime;
     private static bool _lastLoggedNativeKnown;

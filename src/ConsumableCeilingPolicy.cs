@@ -84,6 +84,6 @@ internal static class ConsumableCeilingPolicy
         }
 
         // Uses the same 0.51 slack as the merge read-back: a cap of 10 holds 10.5.
-        return required <= cap + 0.51f;
+        return required <= cap + MergeVerificationPolicy.AmountTolerance;
     }
 }

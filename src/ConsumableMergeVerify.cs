@@ -26,7 +26,7 @@ internal static class ConsumableMergeVerify
     /// </summary>
     private const int MaxReported = 64;
     private const int SharedPoolSlot = 5;
-    private const AmmoType ConsumableAmmo = (AmmoType)5;
+    private const AmmoType ConsumableAmmo = AmmoType.CurrentConsumable;
 
     private static readonly HashSet<string> Reported = new HashSet<string>();
     private static readonly PendingExpectation[] Pending = new PendingExpectation[QueueDepth];
@@ -172,7 +172,7 @@ internal static class ConsumableMergeVerify
 
             // The 0.51 slack absorbs float rounding: with 10 expected, 9.5 passes and 9.4 is
             // clipped.
-            if (actual >= entry.Expected - 0.51f)
+            if (actual >= entry.Expected - MergeVerificationPolicy.AmountTolerance)
             {
                 Plugin.LogInfo($"consumable merge verified: slot={entry.Slot}, expected={entry.Expected:F0}, actual={actual:F0}, "
                     + $"AmmoMaxCap={cap:F0}, limit={limit}.");

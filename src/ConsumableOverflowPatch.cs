@@ -26,7 +26,7 @@ internal static class ConsumableOverflowPolicy
         if (!consumablesEnabled) return false;
         if (ammoType != ConsumableAmmoType) return false;
         if (bulletCount >= 0) return false;
-        if (consumableStackLimit < 1 || consumableStackLimit > 999) return false;
+        if (consumableStackLimit < 1 || consumableStackLimit > StackPolicy.MaximumStackLimit) return false;
         if (!float.IsFinite(ammoInPackBefore) || !float.IsFinite(costOfBullet) ||
             !float.IsFinite(ammoMaxCap) || !float.IsFinite(nativeResult) ||
             !float.IsFinite(actualAmmoInPack))

@@ -150,5 +150,5 @@ internal static class OverflowPolicy
     /// The granularity a pickup of this kind moves by, for <see cref="Decide(float, float, float, float)"/>: 20 for a
     /// resource pack, 1 for everything else.
     /// </summary>
-    internal static float UnitFor(StackKind kind) => kind == StackKind.ResourcePack ? 20f : 1f;
+    internal static float UnitFor(StackKind kind) => kind == StackKind.ResourcePack ? StackPolicy.ResourcePackAmmoPerStack : 1f;
 }

@@ -23,7 +23,7 @@ internal static class ResourcePackOverflowPolicy
         if (ammoType != ResourcePackAmmoType) return false;
         if (bulletCount >= 0) return false;
         // Values at or below six preserve native behavior.
-        if (resourcePackStackLimit <= 6 || resourcePackStackLimit > 999) return false;
+        if (resourcePackStackLimit <= StackPolicy.DefaultStackLimit || resourcePackStackLimit > StackPolicy.MaximumStackLimit) return false;
         if (!float.IsFinite(ammoInPackBefore) || !float.IsFinite(costOfBullet) ||
             !float.IsFinite(ammoMaxCap) || !float.IsFinite(nativeResult) ||
             !float.IsFinite(actualAmmoInPack))

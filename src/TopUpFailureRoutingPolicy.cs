@@ -53,7 +53,7 @@ namespace SelroTra.StackProMax
             return float.IsFinite(originalAmount) &&
                    float.IsFinite(readBack) &&
                    originalAmount >= 0f &&
-                   Math.Abs(readBack - originalAmount) <= 0.51f;
+                   Math.Abs(readBack - originalAmount) <= MergeVerificationPolicy.AmountTolerance;
         }
     }
 }
