@@ -165,7 +165,7 @@ internal static class ConsumptionSeamPatch
         cap = float.NaN;
         try
         {
-            InventorySlotAmmo? slot = storage.GetInventorySlotAmmo((AmmoType)(byte)ammoType);
+            InventorySlotAmmo? slot = storage.GetInventorySlotAmmo((AmmoType)ammoType);
             if (slot != null) { before = slot.AmmoInPack; cost = slot.CostOfBullet; cap = slot.AmmoMaxCap; }
         }
         catch (Exception) { }
