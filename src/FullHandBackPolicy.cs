@@ -96,17 +96,17 @@ internal static class FullHandBackPolicy
     {
         // Each side is judged only when both of its reads are finite, so one unreadable side does
         // not block the other.
-        bool pool = float.IsFinite(poolBefore) && float.IsFinite(poolAfter);
-        bool item = float.IsFinite(itemAmmoBefore) && float.IsFinite(itemAmmoAfter);
+        bool poolReadable = float.IsFinite(poolBefore) && float.IsFinite(poolAfter);
+        bool itemReadable = float.IsFinite(itemAmmoBefore) && float.IsFinite(itemAmmoAfter);
 
-        if (!pool && !item)
+        if (!poolReadable && !itemReadable)
         {
             return FullHandBackOutcome.NotReadable;
         }
 
         // Changes within the merge tolerance count as unmoved.
-        bool poolMoved = pool && System.Math.Abs(poolAfter - poolBefore) > MergeVerificationPolicy.AmountTolerance;
-        bool itemMoved = item && System.Math.Abs(itemAmmoAfter - itemAmmoBefore) > MergeVerificationPolicy.AmountTolerance;
+        bool poolMoved = poolReadable && System.Math.Abs(poolAfter - poolBefore) > MergeVerificationPolicy.AmountTolerance;
+        bool itemMoved = itemReadable && System.Math.Abs(itemAmmoAfter - itemAmmoBefore) > MergeVerificationPolicy.AmountTolerance;
         // An amount moved: Swapped if the world item is still present, SlotOnly if it is gone.
         if (poolMoved || itemMoved)
         {
