@@ -273,11 +273,11 @@ namespace SelroTra.StackProMax
             }
 
             // Non-Pickup interactions already returned at the type check, so this is true here.
-            bool transientInteraction = interaction.type == ePickupItemInteractionType.Pickup;
-            StackPlan senseless;
+            bool isPickupInteraction = interaction.type == ePickupItemInteractionType.Pickup;
+            StackPlan plan;
             MergeDecision decision = StackPolicy.Evaluate(
-                rawInventorySlot, true, transientInteraction, kindEnabled,
-                hasBackpackItem, itemIdsMatch, stackLimit, storedAmmo, incomingAmmo, out senseless);
+                rawInventorySlot, true, isPickupInteraction, kindEnabled,
+                hasBackpackItem, itemIdsMatch, stackLimit, storedAmmo, incomingAmmo, out plan);
 
             // Packs always pass false here, so refusal with recovery is never offered for them
             // through this gate.
@@ -327,7 +327,7 @@ namespace SelroTra.StackProMax
             // The check uses the merged amount the plan will write, not the incoming amount. A
             // ceiling that cannot hold it refuses the pickup instead of handing it back.
             if (kind == StackKind.Consumable &&
-                !ConsumableCapApplied(ammoStorage, senseless.PickupAmmo, rawInventorySlot, stackLimit))
+                !ConsumableCapApplied(ammoStorage, plan.PickupAmmo, rawInventorySlot, stackLimit))
             {
                 PickupRefusalFlow.Note(player, sync, rawInventorySlot, item.pItemData.itemID_gearCRC);
                 return false;
@@ -335,7 +335,7 @@ namespace SelroTra.StackProMax
 
             // The merge writes only against the synchronized state. A negative or non-finite
             // amount there is treated as unreadable.
-            if (!TryReadAuthorityCustom(sync, out Player.pItemData_Custom node))
+            if (!TryReadAuthorityCustom(sync, out Player.pItemData_Custom customData))
             {
                 Plugin.LogThrottled("stack.baseline.unknown", 3f,
                     "stacking skipped: the world item's synchronized custom data (the only authoritative baseline for this write) could not be read, so nothing is merged and no custom data is written - the pickup is handed to the game unchanged.");
@@ -345,7 +345,7 @@ namespace SelroTra.StackProMax
             // slot held no item.
             return TryApplyPlan(
                 sync, ref interaction, writeInteractionCustom, backpack, existing.Instance, player,
-                inventorySlot, item.pItemData.itemID_gearCRC, node, senseless);
+                inventorySlot, item.pItemData.itemID_gearCRC, customData, plan);
         }
 
         // SNet_Player.IsLocal touches engine state; a throw is treated as a remote pickup.
@@ -683,18 +683,18 @@ namespace SelroTra.StackProMax
                             ? "readBack=source changed (" + storedSource + " -> " + grantedSource + "), so no measurement is subtracted"
                             : "readBack=unreadable")
                         : measuredMoved.ToString("F0") + " really moved and stayed in the slot";
-                    string failureEdge =
+                    string failurePrefix =
                         "pickup.topped up failed: slot " + slotRaw + ", item " + itemId + ", held " + storedAmmo.ToString("F0") + " -> " +
                         heldAfterText +
                         " (target " + target.ToString("F0") + " = " + storedAmmo.ToString("F0") + " + absorbed " + absorb.ToString("F0") + " of " + incomingAmmo.ToString("F0") + ")";
                     if (grantUnreadable)
                     {
-                        Plugin.LogWarningAlways(failureEdge + "; 补满失败、世界物品未被完整还原、只保留此前已写入的 remainder " + remainder.ToString("F0") + " of " + incomingAmmo.ToString("F0") +
+                        Plugin.LogWarningAlways(failurePrefix + "; 补满失败、世界物品未被完整还原、只保留此前已写入的 remainder " + remainder.ToString("F0") + " of " + incomingAmmo.ToString("F0") +
                             " - the carried amount could not be measured (" + readBackText + "), so this build does NOT know how much really moved and claims no conservation; rollbackComplete=" + rollback.Complete + " (" + rollback.Describe() + "). The pickup is refused so the item stays on the ground.");
                     }
                     else
                     {
-                        Plugin.LogWarningAlways(failureEdge + "; 补满失败、" +
+                        Plugin.LogWarningAlways(failurePrefix + "; 补满失败、" +
                             (worldItemRolledBack ? "世界物品已按实测差额写回" : "世界物品的数量未能写回") + " - the world item " +
                             (worldItemRolledBack ? "keeps " + rawRestore.ToString("F0") + " of " + incomingAmmo.ToString("F0") : "amount is UNKNOWN to this build, the rollback write did not reach the authoritative state") + " (" + readBackText + "); rollbackComplete=" + rollback.Complete + " (" + rollback.Describe() + "), nothing was consumed and the pickup is refused so the item stays on the ground" + (rollback.Complete ? "." : " - conservation is NOT established, report this line."));
                     }
