@@ -447,7 +447,7 @@ namespace SelroTra.StackProMax
             // VerifyFullHandBack applies it only to this sync. A new hand-back replaces one that
             // was never consumed.
             _pendingFullHandBack = FullHandBackPolicy.Arm(
-                ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)sync).Pointer,
+                sync.Pointer,
                 slotRaw, item.pItemData.itemID_gearCRC, kind, storedAmmo, itemAmmoBefore,
                 incomingAmmo, capacity, SyncClock());
             return kind == StackKind.ResourcePack
@@ -500,13 +500,13 @@ namespace SelroTra.StackProMax
             float freshAmmo = ReadStoredAmount(kind, ammoStorage, existing, hasBackpackItem, slotRaw, out freshSource);
             if (!StoredAmountPolicy.SameSource(storedSource, freshSource) ||
                 !float.IsFinite(freshAmmo) ||
-                Math.Abs(freshAmmo - storedAmmo) > 0.51f)
+                Math.Abs(freshAmmo - storedAmmo) > MergeVerificationPolicy.AmountTolerance)
             {
                 // Anything within 0.0001 of capacity counts as full. Returning true then lets the
                 // game's own exchange run, and the pickup.full read-back record that
                 // HandFullStackToVanilla arms is not set on this path.
                 bool nowAtCapacity = float.IsFinite(freshAmmo) &&
-                    freshAmmo >= capacity - 0.0001f;
+                    freshAmmo >= capacity - OverflowPolicy.Tolerance;
                 Plugin.LogThrottled("pickup.topup.source", 1f,
                     "pickup.topped up skipped: slot " + slotRaw + " (item " + itemId + ") cannot be measured " +
                     "consistently - the decision used " + storedAmmo.ToString("F0") + " from " + storedSource +
@@ -652,7 +652,7 @@ namespace SelroTra.StackProMax
                 float grantedAmmo = StoredAmountPolicy.Comparable(storedSource, grantedSource, grantedRaw);
                 // A read-back up to 0.51 below target counts as a full grant. Example: with a
                 // target of 180, a read-back of 179.6 succeeds and 179.4 rolls back.
-                if (!(float.IsFinite(grantedAmmo) && grantedAmmo >= target - 0.51f))
+                if (!(float.IsFinite(grantedAmmo) && grantedAmmo >= target - MergeVerificationPolicy.AmountTolerance))
                 {
                     // The grant left the stored amount below the target: restore the world item by the
                     // measured difference and refuse the pickup, so the item stays in the level.
@@ -935,7 +935,7 @@ namespace SelroTra.StackProMax
                 // The record is armed only after every write has succeeded. Only one pending
                 // record is kept, so a newer merge overwrites one that was never consumed.
                 _pendingVerification = MergeVerificationPolicy.Arm(
-                    ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)sync).Pointer,
+                    sync.Pointer,
                     plan.PickupAmmo, itemIdGearCrc, (int)inventorySlot, SyncClock(), plan.Kind);
                 if (plan.Kind == StackKind.Consumable)
                 {
@@ -1200,7 +1200,7 @@ namespace SelroTra.StackProMax
                     }
                     if (itemInLevel != null)
                     {
-                        ((Item)itemInLevel).SetCustomData(custom, true);
+                        itemInLevel.SetCustomData(custom, true);
                         entry = "ItemInLevel.SetCustomData";
                     }
                     else
@@ -1424,13 +1424,13 @@ namespace SelroTra.StackProMax
             try
             {
                 MergeExpectation consumed;
-                // The record must match this sync's pointer; the 0.5 argument bounds how old it
-                // may be.
+                // The record must match this sync's pointer; the default max age bounds how old
+                // it may be.
                 if (!MergeVerificationPolicy.TryConsume(
                         expectation,
-                        ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)sync).Pointer,
+                        sync.Pointer,
                         SyncClock(),
-                        0.5f,
+                        MergeVerificationPolicy.DefaultMaxAgeSeconds,
                         out consumed))
                 {
                     if (expectation.Armed)
@@ -1542,9 +1542,9 @@ namespace SelroTra.StackProMax
                 FullHandBackRecord consumed;
                 if (!FullHandBackPolicy.TryConsume(
                         pending,
-                        ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)sync).Pointer,
+                        sync.Pointer,
                         SyncClock(),
-                        0.5f,
+                        FullHandBackPolicy.DefaultMaxAgeSeconds,
                         out consumed))
                 {
                     Plugin.LogDiagnostic("pickup.full.applied skipped: the hand-back record of slot " + pending.Slot +
